@@ -69,8 +69,7 @@ namespace PwrTest
 
         public static int GetCPUCount()
         {
-            // Returns the first performance state's frequency of core 0, not a core count.
-            return cpuInfo[0].pState[0].freq;
+            return cpuInfo.Length;
         }
 		
         public static string GetCPUInfo()
@@ -267,9 +266,7 @@ namespace PwrTest
             }
 			// If still there is no P-States then we fix the state to the max frequency
 			if (cpuInfo[0].number_of_pState == 0) { //Only fix with identity state then
-				// Bounded by cpu_ind, so when nothing was parsed or the OS is too old, no core
-				// receives the fallback state.
-				for (int cpu=0; cpu < cpu_ind; cpu++) {
+				for (int cpu=0; cpu < cpuInfo.Length; cpu++) {
 					if (DEBUG==true) Console.WriteLine("Fix to no p-states");
 					// Convert.ToInt16 throws when the max clock value exceeds 32767.
 					cpuInfo[cpu].pState[cpuInfo[cpu].number_of_pState].freq = Convert.ToInt16(MachineInfoEx.cpuMaxClockSpeed());

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>Points this process and the programs it starts at the stand-ins in stubs/.</summary>
+    static class Stubs
+    {
+        public static readonly string Root = FindRoot();
+
+        static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "Calibration.sln")))
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            return dir;
+        }
+
+        /// <summary>Uses stubs/machines/{name}.txt, or a file path, as the simulated machine.</summary>
+        public static void Machine(string name)
+        {
+            string bin = Path.Combine(Root, "stubs", "bin");
+            string path = Environment.GetEnvironmentVariable("PATH");
+            if (!path.StartsWith(bin))
+                Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            Environment.SetEnvironmentVariable("WMI_MACHINE",
+                File.Exists(name) ? name : Path.Combine(Root, "stubs", "machines", name + ".txt"));
+        }
+
+        public static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "caltest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
