@@ -28,15 +28,23 @@ namespace Tests
             string machine = Path.Combine(Stubs.TempDir(), "noperf.txt");
             File.WriteAllText(machine, "[Win32_Processor]\nMaxClockSpeed uint32 3100\n");
             Stubs.Machine(machine);
+            cpuStates[] saved = (cpuStates[])PwrTestEx.cpuInfo.Clone();
             for (int i = 0; i < PwrTestEx.cpuInfo.Length; i++)
                 PwrTestEx.cpuInfo[i] = new cpuStates();
-            PwrTestEx.GetCPUInfo();
-            Assert.All(PwrTestEx.cpuInfo, cpu =>
+            try
             {
-                Assert.Equal(1, cpu.number_of_pState);
-                Assert.Equal(3100, cpu.pState[0].freq);
-                Assert.Equal(100, cpu.pState[0].purcent);
-            });
+                PwrTestEx.GetCPUInfo();
+                Assert.All(PwrTestEx.cpuInfo, cpu =>
+                {
+                    Assert.Equal(1, cpu.number_of_pState);
+                    Assert.Equal(3100, cpu.pState[0].freq);
+                    Assert.Equal(100, cpu.pState[0].purcent);
+                });
+            }
+            finally
+            {
+                saved.CopyTo(PwrTestEx.cpuInfo, 0);
+            }
         }
     }
 }

@@ -19,13 +19,14 @@ namespace Tests
             return dir;
         }
 
-        /// <summary>Uses stubs/machines/{name}.txt, or a file path, as the simulated machine.</summary>
+        /// <summary>Uses stubs/machines/{name}.txt, or a file path, as the simulated machine, with fresh power settings.</summary>
         public static void Machine(string name)
         {
             string bin = Path.Combine(Root, "stubs", "bin");
             string path = Environment.GetEnvironmentVariable("PATH");
             if (!path.StartsWith(bin))
                 Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            Environment.SetEnvironmentVariable("POWERCFG_STATE", Path.Combine(TempDir(), "powercfg.json"));
             Environment.SetEnvironmentVariable("WMI_MACHINE",
                 File.Exists(name) ? name : Path.Combine(Root, "stubs", "machines", name + ".txt"));
         }

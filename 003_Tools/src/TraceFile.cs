@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace Tools
+{
+    /// <summary>
+    /// The per-second trace files: one sample a line, "time,value[,value…]", time in whole seconds
+    /// since the Unix epoch (UTC), numbers in the invariant culture.
+    /// </summary>
+    public static class TraceFile
+    {
+        /// <summary>
+        /// Writes sample() to the file at each whole interval of seconds for the duration, or until
+        /// stop() says so; a sample that fails or gives null is left out.
+        /// </summary>
+        public static void Log(string path, int durationSeconds, int intervalSeconds, Func<double[]> sample, Func<bool> stop = null)
+        {
+            using (StreamWriter writer = new StreamWriter(path))
+            {
+                long end = Now() + durationSeconds;
+                while (Now() < end && (stop == null || !stop()))
+                {
+                    DateTimeOffset now = DateTimeOffset.UtcNow;
+                    Thread.Sleep((int)(1000 * (intervalSeconds - now.ToUnixTimeSeconds() % intervalSeconds)) - now.Millisecond);
+                    double[] values;
+                    try { values = sample(); }
+                    catch (Exception) { values = null; }
+                    if (values == null)
+                        continue;
+                    writer.WriteLine(Now() + "," + string.Join(",", values.Select(v => v.ToString(CultureInfo.InvariantCulture))));
+                    writer.Flush();
+                }
+            }
+        }
+
+        /// <summary>The samples by second; a missing file gives none.</summary>
+        public static SortedDictionary<long, double[]> Read(string path)
+        {
+            SortedDictionary<long, double[]> samples = new SortedDictionary<long, double[]>();
+            if (!File.Exists(path))
+                return samples;
+            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (StreamReader reader = new StreamReader(stream))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    string[] fields = line.Split(',');
+                    if (fields.Length > 1)
+                        samples[long.Parse(fields[0])] = fields.Skip(1).Select(f => double.Parse(f, CultureInfo.InvariantCulture)).ToArray();
+                }
+            }
+            return samples;
+        }
+
+        public static long Now()
+        {
+            return DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        }
+    }
+}
