@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -29,6 +30,26 @@ namespace Tests
             Environment.SetEnvironmentVariable("POWERCFG_STATE", Path.Combine(TempDir(), "powercfg.json"));
             Environment.SetEnvironmentVariable("WMI_MACHINE",
                 File.Exists(name) ? name : Path.Combine(Root, "stubs", "machines", name + ".txt"));
+        }
+
+        /// <summary>Runs the meter stand-in (15 W per busy core over 40 W) on the given port name until disposed.</summary>
+        public sealed class Meter : IDisposable
+        {
+            readonly Process process;
+
+            public Meter(string link)
+            {
+                File.Delete(link);
+                process = Process.Start(new ProcessStartInfo(Path.Combine(Root, "stubs", "wattsup"), "--link " + link) { UseShellExecute = false });
+                for (int i = 0; i < 50 && !File.Exists(link); i++)
+                    System.Threading.Thread.Sleep(100);
+            }
+
+            public void Dispose()
+            {
+                Process.Start("kill", process.Id.ToString()).WaitForExit();
+                process.WaitForExit();
+            }
         }
 
         public static string TempDir()
