@@ -15,7 +15,7 @@ namespace Tests
         public void ReaderFindsTheMeterAndRecordsWattsThatRiseUnderLoad()
         {
             string folder = Stubs.TempDir();
-            using (new Stubs.Meter("/dev/ttyUSB7"))
+            using (Stubs.Meter("/dev/ttyUSB7"))
             {
                 WattsUpReader reader = new WattsUpReader(folder, 10);
                 Assert.True(reader.WattsUpFound);

@@ -32,16 +32,15 @@ namespace Tests
                 File.Exists(name) ? name : Path.Combine(Root, "stubs", "machines", name + ".txt"));
         }
 
-        /// <summary>Runs the meter stand-in (15 W per busy core over 40 W) on the given port name until disposed.</summary>
-        public sealed class Meter : IDisposable
+        /// <summary>A stand-in process, stopped (SIGTERM) when disposed.</summary>
+        public sealed class Running : IDisposable
         {
             readonly Process process;
 
-            public Meter(string link)
+            public Running(string file, string arguments, Func<bool> ready)
             {
-                File.Delete(link);
-                process = Process.Start(new ProcessStartInfo(Path.Combine(Root, "stubs", "wattsup"), "--link " + link) { UseShellExecute = false });
-                for (int i = 0; i < 50 && !File.Exists(link); i++)
+                process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+                for (int i = 0; i < 100 && !ready(); i++)
                     System.Threading.Thread.Sleep(100);
             }
 
@@ -49,6 +48,33 @@ namespace Tests
             {
                 Process.Start("kill", process.Id.ToString()).WaitForExit();
                 process.WaitForExit();
+            }
+        }
+
+        /// <summary>The meter stand-in, 15 W per busy core over 40 W, on the given port name.</summary>
+        public static Running Meter(string link)
+        {
+            File.Delete(link);
+            return new Running(Path.Combine(Root, "stubs", "wattsup"), "--link " + link, () => File.Exists(link));
+        }
+
+        /// <summary>The cloud service stand-in at the address of the tests' App.config, storing into the folder.</summary>
+        public static Running CloudService(string folder)
+        {
+            return new Running("mono", Path.Combine(Root, "stubs", "CloudService", "bin", "Debug", "net48", "CloudService.exe")
+                + " http://127.0.0.1:8734/GreenUpCloudSvc " + folder, () => Directory.GetFiles(folder).Length > 0 || Listening(8734));
+        }
+
+        static bool Listening(int port)
+        {
+            try
+            {
+                using (new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                    return true;
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                return false;
             }
         }
 
