@@ -15,7 +15,6 @@ namespace Tests
         static SystemLoader Loader(params string[] profiles)
         {
             Stubs.Machine("desktop");
-            PwrTestEx.Init();
             string folder = Stubs.TempDir();
             for (int i = 0; i < profiles.Length; i++)
                 File.WriteAllText(Path.Combine(folder, "p" + i + ".txt"), profiles[i]);

@@ -12,6 +12,13 @@ namespace Tests
     {
         public static readonly string Root = FindRoot();
 
+        /// <summary>P-states are read once a process: every test starts from the desktop's.</summary>
+        static Stubs()
+        {
+            Machine("desktop");
+            PwrTest.PwrTestEx.Init();
+        }
+
         static string FindRoot()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;

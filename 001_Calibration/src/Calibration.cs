@@ -308,8 +308,6 @@ namespace Calibration
                 {
                     powerModel.numberOfMonitors = MonitorCount();
                 }
-                // Counts above 3 fall back to 0 here, while SystemRadioBut1_CheckedChanged maps
-                // them to 3.
                 switch (powerModel.numberOfMonitors)
                 {
                     case 0:
@@ -325,7 +323,7 @@ namespace Calibration
                         MonitorBut3.Checked = true;
                         break;
                     default:
-                        MonitorBut0.Checked = true;
+                        MonitorBut3.Checked = true;
                         break;
                 }
                 /// see if the monitor brightness is usable, need to take care on "compatable display", where the monitor brightness cannot be set

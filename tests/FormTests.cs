@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml.Serialization;
+using PowerTracer;
+using Xunit;
+using CalibrationForm = Calibration.Calibration;
+
+namespace Tests
+{
+    /// <summary>The calibration window under Xvfb, with the stand-ins and a short profile of its own.</summary>
+    public class FormTests
+    {
+        static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
+
+        /// <summary>Starts the one thread all windows live on: BackgroundWorker posts its completion there.</summary>
+        static FormTests()
+        {
+            Thread ui = new Thread(() =>
+            {
+                foreach (Action action in uiWork.GetConsumingEnumerable())
+                    action();
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+
+        static void OnUi(Action action)
+        {
+            ExceptionDispatchInfo error = null;
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            uiWork.Add(() =>
+            {
+                try { action(); }
+                catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
+                done.Set();
+            });
+            Assert.True(done.Wait(TimeSpan.FromMinutes(5)));
+            if (error != null)
+                error.Throw();
+        }
+
+        /// <summary>A working folder with a 6 s profile, and the machine file edited from the named one.</summary>
+        static string Setup(string machine, Func<string, string> edit)
+        {
+            string dir = Stubs.TempDir();
+            Directory.CreateDirectory(Path.Combine(dir, "profiles"));
+            File.WriteAllText(Path.Combine(dir, "profiles", "short.txt"), "3,100,0\n3,0,0\n");
+            string file = Path.Combine(dir, "machine.txt");
+            File.WriteAllText(file, edit(File.ReadAllText(Path.Combine(Stubs.Root, "stubs", "machines", machine + ".txt"))));
+            Stubs.Machine(file);
+            Environment.CurrentDirectory = dir;
+            CalibrationForm.defaultPath = Path.Combine(dir, "data");
+            Directory.CreateDirectory(CalibrationForm.defaultPath);
+            return dir;
+        }
+
+        /// <summary>Answers every message box the window shows with its Yes or OK button, until disposed.</summary>
+        static CancellationTokenSource Answer()
+        {
+            CancellationTokenSource stop = new CancellationTokenSource();
+            new Thread(() =>
+            {
+                while (!stop.IsCancellationRequested)
+                {
+                    Thread.Sleep(300);
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+                        box.BeginInvoke((MethodInvoker)(() => Find<Button>(box, b => b.Text == "Yes" || b.Text == "OK").PerformClick()));
+                }
+            }) { IsBackground = true }.Start();
+            return stop;
+        }
+
+        static T Find<T>(Control parent, Func<T, bool> match) where T : Control
+        {
+            foreach (Control child in parent.Controls)
+            {
+                T found = child as T;
+                if ((found != null && match(found)) || (found = Find(child, match)) != null)
+                    return found;
+            }
+            return null;
+        }
+
+        static T Named<T>(Form form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true)[0];
+        }
+
+        static string Console(Form form)
+        {
+            return Named<TextBox>(form, "CalibrationConsole").Text;
+        }
+
+        [Fact]
+        public void StartWithTheMeterShowsTheTimesAndTheMonitorChoiceLocksBySystemType()
+        {
+            Setup("desktop", m => m + string.Concat(Enumerable.Repeat(m.Substring(m.IndexOf("[Win32_DesktopMonitor]"),
+                m.IndexOf("[root") - m.IndexOf("[Win32_DesktopMonitor]")), 3)));
+            using (Stubs.Meter("/dev/ttyUSB7"))
+            OnUi(() =>
+            {
+                using (CalibrationForm form = new CalibrationForm())
+                {
+                    Assert.Contains("Number of PStates found:3", Console(form));
+                    Assert.True(Named<Button>(form, "RunCalibration").Enabled);
+                    TableLayoutPanel times = Named<TableLayoutPanel>(form, "ResultTable");
+                    Assert.Equal(new[] { "0 minutes", "1 minutes", "1 minutes", "3 minutes" },
+                        Enumerable.Range(0, 4).Select(row => times.GetControlFromPosition(1, row).Text));
+                    Assert.True(Named<RadioButton>(form, "MonitorBut3").Checked);
+
+                    Named<RadioButton>(form, "SystemRadioBut3").Checked = true;
+                    Assert.True(Named<RadioButton>(form, "MonitorBut0").Checked);
+                    Assert.False(Named<GroupBox>(form, "MonitorGroup").Enabled);
+                    Named<RadioButton>(form, "SystemRadioBut2").Checked = true;
+                    Assert.True(Named<RadioButton>(form, "MonitorBut1").Checked);
+                    Assert.False(Named<GroupBox>(form, "MonitorGroup").Enabled);
+                    Named<RadioButton>(form, "SystemRadioBut1").Checked = true;
+                    Assert.True(Named<GroupBox>(form, "MonitorGroup").Enabled);
+                }
+            });
+        }
+
+        /// <summary>The refusal exits: the window's message loop, as Main runs it, ends at once.</summary>
+        [Fact]
+        public void StartRefusesABatteryOnMains()
+        {
+            Setup("laptop", m => m.Replace("PowerOnline boolean false", "PowerOnline boolean true"));
+            using (Answer())
+            OnUi(() =>
+            {
+                using (CalibrationForm form = new CalibrationForm())
+                {
+                    Assert.Contains("Battery found", Console(form));
+                    Assert.Contains("Not running on battery", Console(form));
+                    Assert.False(Named<Button>(form, "RunCalibration").Enabled);
+                    Application.Run(form);
+                }
+            });
+        }
+
+        [Fact]
+        public void CalibrationWithTheMeterWritesTheModelAndUploadsIt()
+        {
+            string dir = Setup("desktop", m => m.Remove(m.IndexOf("[Win32_DesktopMonitor]"), m.IndexOf("[root") - m.IndexOf("[Win32_DesktopMonitor]")));
+            string uploads = Path.Combine(dir, "uploads");
+            Directory.CreateDirectory(uploads);
+            using (Stubs.Meter("/dev/ttyUSB7"))
+            using (Stubs.CloudService(uploads))
+            using (Answer())
+            OnUi(() =>
+            {
+                CalibrationForm form = new CalibrationForm();
+                form.Shown += (s, e) => Named<Button>(form, "RunCalibration").PerformClick();
+                Application.Run(form);
+            });
+            PowerModel model;
+            using (StreamReader file = new StreamReader(Path.Combine(dir, "data", "PowerModel" + Environment.MachineName + ".xml")))
+                model = (PowerModel)new XmlSerializer(typeof(PowerModel)).Deserialize(file);
+            Assert.Equal(3, model.numberOfPStates);
+            Assert.InRange(model.cpuCoeffByFreq[1200], 0.12, 0.18);
+            Assert.InRange(model.systemBase, 35, 50);
+            string upload = File.ReadAllText(Directory.GetFiles(uploads)[0]);
+            Assert.Contains("&lt;cpuCoeffByFreq&gt;", upload);
+            Assert.Contains(File.ReadAllLines(Path.Combine(dir, "data", "machineGUID.txt"))[0], upload);
+        }
+    }
+}
