@@ -125,6 +125,22 @@ namespace Tests
             });
         }
 
+        [Fact]
+        public void StartOnBatteryEnablesStartAndCountsTheBatteryMinutesInTheTotal()
+        {
+            Setup("laptop", m => m);
+            OnUi(() =>
+            {
+                using (CalibrationForm form = new CalibrationForm())
+                {
+                    Assert.True(Named<Button>(form, "RunCalibration").Enabled);
+                    TableLayoutPanel times = Named<TableLayoutPanel>(form, "ResultTable");
+                    Assert.Equal(new[] { "7 minutes", "2 minutes", "1 minutes", "11 minutes" },
+                        Enumerable.Range(0, 4).Select(row => times.GetControlFromPosition(1, row).Text));
+                }
+            });
+        }
+
         /// <summary>The refusal exits: the window's message loop, as Main runs it, ends at once.</summary>
         [Fact]
         public void StartRefusesABatteryOnMains()

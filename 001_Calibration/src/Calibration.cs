@@ -1329,7 +1329,7 @@ namespace Calibration
             CPUStatusInfo.Text = (Math.Round((double)CPUCalibrationTime / 60)).ToString() + " minutes";
             MonitorStatusInfo.Text = (Math.Round((double)MonitorCalibrationTime / 60)).ToString() + " minutes";
             BatteryInfo.Text = BatteryCalibrationTime.ToString() + " minutes";
-            TotalStatusInfo.Text = (Math.Round((double)(traceDuration + BatteryCalibrationTime) / 60)).ToString() + " minutes";
+            TotalStatusInfo.Text = (Math.Round((double)(traceDuration + BatteryCalibrationTime * 60) / 60)).ToString() + " minutes";
         }
 
         /// <summary>
