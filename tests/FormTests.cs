@@ -49,7 +49,7 @@ namespace Tests
         {
             string dir = Stubs.TempDir();
             Directory.CreateDirectory(Path.Combine(dir, "profiles"));
-            File.WriteAllText(Path.Combine(dir, "profiles", "short.txt"), "3,100,0\n3,0,0\n");
+            File.WriteAllText(Path.Combine(dir, "profiles", "short.txt"), "10,100,0\n10,0,0\n");
             string file = Path.Combine(dir, "machine.txt");
             File.WriteAllText(file, edit(File.ReadAllText(Path.Combine(Stubs.Root, "stubs", "machines", machine + ".txt"))));
             Stubs.Machine(file);
@@ -57,6 +57,12 @@ namespace Tests
             CalibrationForm.defaultPath = Path.Combine(dir, "data");
             Directory.CreateDirectory(CalibrationForm.defaultPath);
             return dir;
+        }
+
+        static string WithoutMonitor(string machine)
+        {
+            int monitor = machine.IndexOf("[Win32_DesktopMonitor]");
+            return machine.Remove(monitor, machine.IndexOf("[root") - monitor);
         }
 
         /// <summary>Answers every message box the window shows with its Yes or OK button, until disposed.</summary>
@@ -109,7 +115,7 @@ namespace Tests
                     Assert.Contains("Number of PStates found:3", Console(form));
                     Assert.True(Named<Button>(form, "RunCalibration").Enabled);
                     TableLayoutPanel times = Named<TableLayoutPanel>(form, "ResultTable");
-                    Assert.Equal(new[] { "0 minutes", "1 minutes", "1 minutes", "3 minutes" },
+                    Assert.Equal(new[] { "0 minutes", "1 minutes", "2 minutes", "3 minutes" },
                         Enumerable.Range(0, 4).Select(row => times.GetControlFromPosition(1, row).Text));
                     Assert.True(Named<RadioButton>(form, "MonitorBut3").Checked);
 
@@ -125,6 +131,43 @@ namespace Tests
             });
         }
 
+        /// <summary>
+        /// The program itself in command mode: it calibrates at once (Start runs the same learning), keeps
+        /// its data in PowerLab\Joulemeter\machine, copies the model to the destination given as its
+        /// argument, and uploads it before its closing message.
+        /// </summary>
+        [Fact]
+        public void CommandModeCalibrationWithTheMeterWritesCopiesAndUploadsTheModel()
+        {
+            string dir = Setup("desktop", WithoutMonitor);
+            string program = Path.Combine(Stubs.Root, "001_Calibration", "bin", "Debug", "net48");
+            foreach (string file in Directory.GetFiles(program).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe") || f.EndsWith(".config")))
+                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            string config = Path.Combine(dir, "Calibration.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("\"CmdMode\" value=\"false\"", "\"CmdMode\" value=\"true\"").Replace(":8733/", ":8734/"));
+            string data = Path.Combine(dir, "PowerLab", "Joulemeter", Environment.MachineName);
+            string destination = Path.Combine(dir, "share"), uploads = Path.Combine(dir, "uploads");
+            Directory.CreateDirectory(data);
+            Directory.CreateDirectory(destination);
+            Directory.CreateDirectory(uploads);
+            using (Stubs.Meter("/dev/ttyUSB7"))
+            using (Stubs.CloudService(uploads))
+            using (new Stubs.Running("mono", Path.Combine(dir, "Calibration.exe") + " " + destination, () => true))
+                for (int i = 0; i < 300 && !File.Exists(Path.Combine(data, "machineGUID.txt")); i++)
+                    Thread.Sleep(1000);
+            string model = Path.Combine(data, "PowerModel" + Environment.MachineName + ".xml");
+            PowerModel fitted;
+            using (StreamReader reader = new StreamReader(model))
+                fitted = (PowerModel)new XmlSerializer(typeof(PowerModel)).Deserialize(reader);
+            Assert.Equal(3, fitted.numberOfPStates);
+            Assert.InRange(fitted.cpuCoeffByFreq[1200], 0.12, 0.18);
+            Assert.InRange(fitted.systemBase, 35, 50);
+            Assert.Equal(File.ReadAllText(model), File.ReadAllText(Path.Combine(destination, Path.GetFileName(model))));
+            string upload = File.ReadAllText(Directory.GetFiles(uploads)[0]);
+            Assert.Contains("&lt;cpuCoeffByFreq&gt;", upload);
+            Assert.Contains("<HostName>" + File.ReadAllLines(Path.Combine(data, "machineGUID.txt"))[0] + "</HostName>", upload);
+        }
+
         [Fact]
         public void StartOnBatteryEnablesStartAndCountsTheBatteryMinutesInTheTotal()
         {
@@ -135,7 +178,7 @@ namespace Tests
                 {
                     Assert.True(Named<Button>(form, "RunCalibration").Enabled);
                     TableLayoutPanel times = Named<TableLayoutPanel>(form, "ResultTable");
-                    Assert.Equal(new[] { "7 minutes", "2 minutes", "1 minutes", "11 minutes" },
+                    Assert.Equal(new[] { "7 minutes", "2 minutes", "2 minutes", "11 minutes" },
                         Enumerable.Range(0, 4).Select(row => times.GetControlFromPosition(1, row).Text));
                 }
             });
@@ -157,32 +200,6 @@ namespace Tests
                     Application.Run(form);
                 }
             });
-        }
-
-        [Fact]
-        public void CalibrationWithTheMeterWritesTheModelAndUploadsIt()
-        {
-            string dir = Setup("desktop", m => m.Remove(m.IndexOf("[Win32_DesktopMonitor]"), m.IndexOf("[root") - m.IndexOf("[Win32_DesktopMonitor]")));
-            string uploads = Path.Combine(dir, "uploads");
-            Directory.CreateDirectory(uploads);
-            using (Stubs.Meter("/dev/ttyUSB7"))
-            using (Stubs.CloudService(uploads))
-            using (Answer())
-            OnUi(() =>
-            {
-                CalibrationForm form = new CalibrationForm();
-                form.Shown += (s, e) => Named<Button>(form, "RunCalibration").PerformClick();
-                Application.Run(form);
-            });
-            PowerModel model;
-            using (StreamReader file = new StreamReader(Path.Combine(dir, "data", "PowerModel" + Environment.MachineName + ".xml")))
-                model = (PowerModel)new XmlSerializer(typeof(PowerModel)).Deserialize(file);
-            Assert.Equal(3, model.numberOfPStates);
-            Assert.InRange(model.cpuCoeffByFreq[1200], 0.12, 0.18);
-            Assert.InRange(model.systemBase, 35, 50);
-            string upload = File.ReadAllText(Directory.GetFiles(uploads)[0]);
-            Assert.Contains("&lt;cpuCoeffByFreq&gt;", upload);
-            Assert.Contains(File.ReadAllLines(Path.Combine(dir, "data", "machineGUID.txt"))[0], upload);
         }
     }
 }

@@ -506,10 +506,11 @@ namespace Calibration
         private void CalibrationConsoleUpdate(string output)
         {
             // The console is updated from worker threads as well, so it marshals to the UI thread
-            // when needed. Log write failures are ignored.
-            if (CalibrationConsole.InvokeRequired)
+            // when needed, through the form: command mode starts the worker before the controls'
+            // own handles exist. Log write failures are ignored.
+            if (InvokeRequired)
             {
-                CalibrationConsole.Invoke((MethodInvoker)(() =>
+                Invoke((MethodInvoker)(() =>
                 {
                     CalibrationConsole.AppendText(output);
                 }));
@@ -643,11 +644,12 @@ namespace Calibration
             for (int remaining = totalTime; remaining > 0; remaining--)
             {
                 // Elapsed percentage. For example, totalTime 400 with 100 s remaining gives 75.
-                // The final Invoke forces 100 after the loop.
+                // The final Invoke forces 100 after the loop. It marshals through the form, as
+                // CalibrationConsoleUpdate does.
                 float current = (float)(totalTime - remaining) / (float)totalTime * 100f;
-                if (TraceDurationProgress.InvokeRequired)
+                if (InvokeRequired)
                 {
-                    TraceDurationProgress.Invoke((MethodInvoker)(() =>
+                    Invoke((MethodInvoker)(() =>
                     {
                         TraceDurationProgress.Value = (int)current;
                     }));
@@ -658,7 +660,7 @@ namespace Calibration
                 }
                 Thread.Sleep(1000);
             }
-            TraceDurationProgress.Invoke((MethodInvoker)(() =>
+            Invoke((MethodInvoker)(() =>
             {
                 TraceDurationProgress.Value = 100;
             }));
@@ -826,7 +828,7 @@ namespace Calibration
 
 
 
-                BatteryRemaining.Invoke((MethodInvoker)(() =>
+                Invoke((MethodInvoker)(() =>
                 {
                     BatteryRemaining.Text = "Done";
                 }));
@@ -834,7 +836,7 @@ namespace Calibration
             }
             else
             {
-                BatteryRemaining.Invoke((MethodInvoker)(() =>
+                Invoke((MethodInvoker)(() =>
                 {
                     BatteryRemaining.Text = "N/A";
                 }));
@@ -998,13 +1000,13 @@ namespace Calibration
 
                 CalibrationConsoleUpdate("Monitor calibration done\r\n");
 
-                MonitorRemaining.Invoke((MethodInvoker)(() =>
+                Invoke((MethodInvoker)(() =>
                 {
                     MonitorRemaining.Text = "Done";
                 }));
             }
             else
-                MonitorRemaining.Invoke((MethodInvoker)(() =>
+                Invoke((MethodInvoker)(() =>
                 {
                     MonitorRemaining.Text = "N/A";
                 }));
@@ -1023,7 +1025,7 @@ namespace Calibration
             else
                 loader.RunLoadersWithPStates(false, traceDuration, PowerCfg.PowerSource.AC);
 
-            CPURemaining.Invoke((MethodInvoker)(() =>
+            Invoke((MethodInvoker)(() =>
             {
                 CPURemaining.Text = "Done";
             }));

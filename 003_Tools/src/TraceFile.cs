@@ -37,13 +37,20 @@ namespace Tools
             }
         }
 
-        /// <summary>The samples by second; a missing file gives none.</summary>
+        /// <summary>The samples by second; a missing file gives none (opened, not looked up: MONO_IOMAP maps only opens).</summary>
         public static SortedDictionary<long, double[]> Read(string path)
         {
             SortedDictionary<long, double[]> samples = new SortedDictionary<long, double[]>();
-            if (!File.Exists(path))
+            FileStream stream;
+            try
+            {
+                stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            }
+            catch (Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
+            {
                 return samples;
-            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            }
+            using (stream)
             using (StreamReader reader = new StreamReader(stream))
             {
                 string line;
