@@ -17,7 +17,7 @@ namespace Tests
     {
         static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
 
-        /// <summary>Starts the one thread all windows live on: BackgroundWorker posts its completion there.</summary>
+        /// <summary>Starts the one thread all windows live on, as in the program: Mono keeps each thread's window messages apart.</summary>
         static FormTests()
         {
             Thread ui = new Thread(() =>
@@ -44,7 +44,7 @@ namespace Tests
                 error.Throw();
         }
 
-        /// <summary>A working folder with a 6 s profile, and the machine file edited from the named one.</summary>
+        /// <summary>A working folder with a 20 s profile, and the machine file edited from the named one.</summary>
         static string Setup(string machine, Func<string, string> edit)
         {
             string dir = Stubs.TempDir();
