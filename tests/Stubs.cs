@@ -46,7 +46,7 @@ namespace Tests
 
             public Running(string file, string arguments, Func<bool> ready)
             {
-                process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+                process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false });
                 for (int i = 0; i < 100 && !ready(); i++)
                     System.Threading.Thread.Sleep(100);
             }
@@ -69,7 +69,7 @@ namespace Tests
         public static Running CloudService(string folder)
         {
             return new Running("mono", Path.Combine(Root, "stubs", "CloudService", "bin", "Debug", "net48", "CloudService.exe")
-                + " http://127.0.0.1:8734/GreenUpCloudSvc " + folder, () => Directory.GetFiles(folder).Length > 0 || Listening(8734));
+                + " http://127.0.0.1:8734/GreenUpCloudSvc " + folder, () => Listening(8734));
         }
 
         static bool Listening(int port)

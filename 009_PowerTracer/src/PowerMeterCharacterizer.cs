@@ -44,13 +44,11 @@ namespace PowerTracer
     /// </summary>
     public class PowerMeterCharacterizer
     {
-        readonly MachineType machineType;
         readonly int phaseSeconds;
         readonly int repetitions;
 
         public PowerMeterCharacterizer(MachineType machineType, int phaseSeconds, int repetitions)
         {
-            this.machineType = machineType;
             this.phaseSeconds = phaseSeconds;
             this.repetitions = repetitions;
         }
