@@ -59,10 +59,16 @@ namespace Tests
             return dir;
         }
 
-        static string WithoutMonitor(string machine)
+        /// <summary>The machine file's monitor instance: from its header to the root\WMI classes.</summary>
+        static string MonitorSection(string machine)
         {
             int monitor = machine.IndexOf("[Win32_DesktopMonitor]");
-            return machine.Remove(monitor, machine.IndexOf("[root") - monitor);
+            return machine.Substring(monitor, machine.IndexOf("[root") - monitor);
+        }
+
+        static string WithoutMonitor(string machine)
+        {
+            return machine.Replace(MonitorSection(machine), "");
         }
 
         /// <summary>Answers every message box the window shows with its Yes or OK button, until disposed.</summary>
@@ -105,8 +111,7 @@ namespace Tests
         [Fact]
         public void StartWithTheMeterShowsTheTimesAndTheMonitorChoiceLocksBySystemType()
         {
-            Setup("desktop", m => m + string.Concat(Enumerable.Repeat(m.Substring(m.IndexOf("[Win32_DesktopMonitor]"),
-                m.IndexOf("[root") - m.IndexOf("[Win32_DesktopMonitor]")), 3)));
+            Setup("desktop", m => m + string.Concat(Enumerable.Repeat(MonitorSection(m), 3)));
             using (Stubs.Meter("/dev/ttyUSB7"))
             OnUi(() =>
             {

@@ -106,7 +106,7 @@ namespace PowerTracer
             for (int c = 0; c < columns; c++)
             {
                 double[] v = Enumerable.Range(0, rows).Select(i => matrix.ComponentData[i][c]).ToArray();
-                double norm = Math.Sqrt(v.Sum(x => x * x));
+                double norm = Math.Sqrt(Dot(v, v));
                 for (int k = 0; k < q.Count; k++)
                 {
                     double dot = Dot(q[k], v);
@@ -114,7 +114,7 @@ namespace PowerTracer
                     for (int i = 0; i < rows; i++)
                         v[i] -= dot * q[k][i];
                 }
-                double rest = Math.Sqrt(v.Sum(x => x * x));
+                double rest = Math.Sqrt(Dot(v, v));
                 if (norm == 0 || rest <= 1e-9 * norm)
                     continue;
                 r[q.Count, q.Count] = rest;
