@@ -66,11 +66,6 @@ namespace Tests
             return machine.Substring(monitor, machine.IndexOf("[root") - monitor);
         }
 
-        static string WithoutMonitor(string machine)
-        {
-            return machine.Replace(MonitorSection(machine), "");
-        }
-
         /// <summary>Answers every message box the window shows with its Yes or OK button, until disposed.</summary>
         static CancellationTokenSource Answer()
         {
@@ -144,7 +139,7 @@ namespace Tests
         [Fact]
         public void CommandModeCalibrationWithTheMeterWritesCopiesAndUploadsTheModel()
         {
-            string dir = Setup("desktop", WithoutMonitor);
+            string dir = Setup("desktop", m => m);
             string program = Path.Combine(Stubs.Root, "001_Calibration", "bin", "Debug", "net48");
             foreach (string file in Directory.GetFiles(program).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe") || f.EndsWith(".config")))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
@@ -166,7 +161,9 @@ namespace Tests
                 fitted = (PowerModel)new XmlSerializer(typeof(PowerModel)).Deserialize(reader);
             Assert.Equal(3, fitted.numberOfPStates);
             Assert.InRange(fitted.cpuCoeffByFreq[1200], 0.12, 0.18);
-            Assert.InRange(fitted.systemBase, 35, 50);
+            // Command mode keeps no monitor placeholder in monitorBase: its fitted value, above 1 W, is taken off the system base.
+            Assert.InRange(fitted.monitorBase[0], 19, 21);
+            Assert.InRange(fitted.systemBase + fitted.monitorBase[0], 35, 50);
             Assert.Equal(File.ReadAllText(model), File.ReadAllText(Path.Combine(destination, Path.GetFileName(model))));
             string upload = File.ReadAllText(Directory.GetFiles(uploads)[0]);
             Assert.Contains("&lt;cpuCoeffByFreq&gt;", upload);

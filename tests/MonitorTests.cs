@@ -37,6 +37,26 @@ namespace Tests
         }
 
         [Fact]
+        public void WhatTheProgramSetsShowsInTheTrace()
+        {
+            Stubs.Machine("laptop");
+            string folder = Stubs.TempDir();
+            MonitorPwrEx.SetBrightness(70);
+            MonitorPwrEx.SetProfileDuration(4);
+            MonitorPwrEx.SetOutPath(folder);
+            Thread trace = new Thread(MonitorPwrEx.StoreStatusTrace);
+            trace.Start();
+            MonitorPwrEx.SetMonitorToOff(IntPtr.Zero);
+            Thread.Sleep(2500);
+            MonitorPwrEx.SetMonitorToOn(IntPtr.Zero);
+            MonitorPwrEx.SetBrightness(25);
+            trace.Join();
+            var samples = TraceFile.Read(Path.Combine(folder, "monitor.csv")).Values;
+            Assert.Equal(new double[] { 0, 70 }, samples.First());
+            Assert.Equal(new double[] { 1, 25 }, samples.Last());
+        }
+
+        [Fact]
         public void BrightnessSetIsReadBack()
         {
             Stubs.Machine("laptop");

@@ -81,6 +81,17 @@ namespace Tests
         }
 
         [Fact]
+        public void SecondsBeforeTheMonitorTraceCountAsOnAtItsFirstBrightness()
+        {
+            string folder = Traces(20, false, false, true);
+            string[] monitor = File.ReadAllLines(Path.Combine(folder, "monitor.csv"));
+            File.WriteAllLines(Path.Combine(folder, "monitor.csv"), monitor.Skip(5));
+            double brightness = double.Parse(monitor[5].Split(',')[2], CultureInfo.InvariantCulture);
+            RegressionMatrics matrix = RegressionSolver.RegressionCreateMatrix(folder, 2, Freq, folder);
+            Assert.Equal(new[] { brightness, 1 }, matrix.ComponentData[0].Skip(5));
+        }
+
+        [Fact]
         public void TooFewRowsGiveAnEmptyArray()
         {
             Assert.Empty(Fit(Traces(4, true, true, true)));

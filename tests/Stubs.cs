@@ -27,7 +27,7 @@ namespace Tests
             return dir;
         }
 
-        /// <summary>Uses stubs/machines/{name}.txt, or a file path, as the simulated machine, with fresh power settings.</summary>
+        /// <summary>Uses stubs/machines/{name}.txt, or a file path, as the simulated machine, with fresh power settings and its monitor on.</summary>
         public static void Machine(string name)
         {
             string bin = Path.Combine(Root, "stubs", "bin");
@@ -35,6 +35,7 @@ namespace Tests
             if (!path.StartsWith(bin))
                 Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             Environment.SetEnvironmentVariable("POWERCFG_STATE", Path.Combine(TempDir(), "powercfg.json"));
+            Environment.SetEnvironmentVariable("MONITOR_STATE", Path.Combine(TempDir(), "monitor"));
             Environment.SetEnvironmentVariable("WMI_MACHINE",
                 File.Exists(name) ? name : Path.Combine(Root, "stubs", "machines", name + ".txt"));
         }
@@ -58,7 +59,7 @@ namespace Tests
             }
         }
 
-        /// <summary>The meter stand-in, 15 W per busy core over 40 W, on the given port name.</summary>
+        /// <summary>The meter stand-in, 15 W per busy core over 40 W and 20 W while the monitor is on, on the given port name.</summary>
         public static Running Meter(string link)
         {
             File.Delete(link);

@@ -9,7 +9,8 @@ namespace MonitorPwr
 {
     /// <summary>
     /// The monitor: its brightness through WMI, its power through window messages, and a trace of
-    /// its state (on 1/0, brightness 0-100) kept from the power-setting notifications.
+    /// its state (on 1/0, brightness 0-100) kept from what it sets and the power-setting notifications.
+    /// A monitor without brightness control is traced at brightness 0.
     /// </summary>
     public class MonitorPwrEx
     {
@@ -26,7 +27,7 @@ namespace MonitorPwr
         static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
 
         static volatile bool monitorOn = true;
-        static volatile int brightness = -1;
+        static volatile int brightness;
         static int profileDuration;
         static string outPath = "";
 
@@ -43,7 +44,10 @@ namespace MonitorPwr
         public static void SetBrightness(byte level)
         {
             foreach (ManagementObject methods in new ManagementObjectSearcher(@"root\WMI", "SELECT * FROM WmiMonitorBrightnessMethods").Get())
+            {
                 methods.InvokeMethod("WmiSetBrightness", new object[] { uint.MaxValue, level });
+                brightness = level;
+            }
         }
 
         public static void RegisterForMonitorEvents(IntPtr handle)
@@ -70,11 +74,13 @@ namespace MonitorPwr
         public static void SetMonitorToOn(IntPtr handle)
         {
             SendMessage(handle, WM_SYSCOMMAND, (IntPtr)SC_MONITORPOWER, (IntPtr)(-1));
+            monitorOn = true;
         }
 
         public static void SetMonitorToOff(IntPtr handle)
         {
             SendMessage(handle, WM_SYSCOMMAND, (IntPtr)SC_MONITORPOWER, (IntPtr)2);
+            monitorOn = false;
         }
 
         public static void SetProfileDuration(int seconds)
@@ -90,8 +96,7 @@ namespace MonitorPwr
         /// <summary>Thread body: writes monitor.csv once a second for the profile duration.</summary>
         public static void StoreStatusTrace()
         {
-            if (brightness < 0)
-                brightness = GetBrightness();
+            brightness = Convert.ToInt32(Brightness("CurrentBrightness") ?? 0);
             TraceFile.Log(Path.Combine(outPath, "monitor.csv"), profileDuration, 1,
                 () => new double[] { monitorOn ? 1 : 0, brightness });
         }

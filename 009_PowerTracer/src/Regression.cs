@@ -38,7 +38,8 @@ namespace PowerTracer
         /// <summary>
         /// Joins power.csv and monitor.csv (in tracePath) with the counter logs (in counterPath) on
         /// the second: one row per second of the power trace that has CPU samples. A core with no
-        /// frequency sample counts at the last state; a missing trace counts as zeros.
+        /// frequency sample counts at the last state; a missing trace counts as zeros. The seconds before
+        /// monitor.csv's first sample count as monitor on, at that sample's brightness.
         /// </summary>
         public static RegressionMatrics RegressionCreateMatrix(string tracePath, int p, double[] psFreq, string counterPath)
         {
@@ -50,6 +51,14 @@ namespace PowerTracer
             var freq = Enumerable.Range(0, Environment.ProcessorCount)
                 .Select(i => TraceFile.Read(Path.Combine(counterPath, "cpuFreq" + i + ".csv"))).ToArray();
 
+            long monitorStart = long.MinValue;
+            double[] monitorBefore = null;
+            foreach (KeyValuePair<long, double[]> first in monitor)
+            {
+                monitorStart = first.Key;
+                monitorBefore = new double[] { 1, first.Value[1] };
+                break;
+            }
             List<double> watts = new List<double>();
             List<double[]> rows = new List<double[]>();
             foreach (KeyValuePair<long, double[]> sample in power)
@@ -78,7 +87,11 @@ namespace PowerTracer
                 double[] values;
                 if (disk.TryGetValue(t, out values))
                     row[2 * p] = values[0];
-                if (monitor.TryGetValue(t, out values) && values[0] > 0)
+                if (t < monitorStart)
+                    values = monitorBefore;
+                else
+                    monitor.TryGetValue(t, out values);
+                if (values != null && values[0] > 0)
                 {
                     row[2 * p + 1] = values[1];
                     row[2 * p + 2] = 1;

@@ -4,7 +4,9 @@
 // "Name type value" line gives it a property, typed as WMI types it. Two types are live:
 // "brightness" (what WmiSetBrightness last set) and "discharge base perCpu perBrightness period",
 // a battery discharge rate in mW that follows this machine's CPU load (/proc/stat) and the
-// brightness, and changes only every period seconds, as a battery's figure does.
+// brightness while the monitor stand-in's state file (MONITOR_STATE, by default /tmp/monitor-state;
+// see stubs/win32) says on, or is missing, and changes only every period seconds, as a battery's
+// figure does.
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
@@ -133,7 +135,7 @@ namespace System.Management
             }
         }
 
-        /// <summary>base + perCpu * CPU load (% of the whole machine) + perBrightness * brightness, in mW.</summary>
+        /// <summary>base + perCpu * CPU load (% of the whole machine) + perBrightness * brightness while the monitor is on, in mW.</summary>
         static uint DischargeRate(string rule)
         {
             double[] r = rule.Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
@@ -146,13 +148,20 @@ namespace System.Management
                         .Skip(1).Select(long.Parse).ToArray();
                     long total = jiffies.Sum(), busy = total - jiffies[3] - jiffies[4];
                     double load = total > lastTotal && lastWindow >= 0 ? 100.0 * (busy - lastBusy) / (total - lastTotal) : 0;
-                    lastRate = (uint)(r[0] + r[1] * load + r[2] * Brightness);
+                    lastRate = (uint)(r[0] + r[1] * load + (MonitorOn() ? r[2] * Brightness : 0));
                     lastWindow = window;
                     lastBusy = busy;
                     lastTotal = total;
                 }
                 return lastRate;
             }
+        }
+
+        static bool MonitorOn()
+        {
+            string path = Environment.GetEnvironmentVariable("MONITOR_STATE");
+            path = string.IsNullOrEmpty(path) ? "/tmp/monitor-state" : path;
+            return !File.Exists(path) || File.ReadAllText(path).Trim() != "0";
         }
     }
 }

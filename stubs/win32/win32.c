@@ -1,5 +1,8 @@
 /* Stand-in for the Windows calls the program makes (kernel32 power requests, user32 power-setting
- * notifications and SendMessage): they succeed and do nothing more. Mono resolves kernel32 inside
+ * notifications and SendMessage): they succeed and do nothing more, but for SendMessage's monitor
+ * power (WM_SYSCOMMAND, SC_MONITORPOWER: lParam 2 off, -1 on), which stands in for the monitor, a
+ * device: it keeps the simulated monitor's state, 1 or 0, in the file MONITOR_STATE (by default
+ * /tmp/monitor-state), read by the meter and battery stand-ins. Mono resolves kernel32 inside
  * its own process, so this library is preloaded (LD_PRELOAD); it is also found as libuser32.so on
  * LD_LIBRARY_PATH. It also gives the meter stand-in's pseudo-terminal the modem-control lines a USB
  * serial port has, which Mono's SerialPort sets when it opens a port. */
@@ -8,6 +11,8 @@
 #include <errno.h>
 #include <stdarg.h>
 #include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
 #include <sys/ioctl.h>
 
 /* kernel32 */
@@ -17,7 +22,18 @@ int PowerClearRequest(void *request, int type) { return 1; }
 
 /* user32 */
 void *RegisterPowerSettingNotification(void *recipient, void *setting, int flags) { return (void *)1; }
-intptr_t SendMessage(void *window, unsigned int message, intptr_t wparam, intptr_t lparam) { return 0; }
+intptr_t SendMessage(void *window, unsigned int message, intptr_t wparam, intptr_t lparam)
+{
+    if (message == 0x0112 && wparam == 0xF170 && (lparam == 2 || lparam == -1)) {
+        const char *path = getenv("MONITOR_STATE");
+        FILE *state = fopen(path ? path : "/tmp/monitor-state", "w");
+        if (state) {
+            fputs(lparam == 2 ? "0\n" : "1\n", state);
+            fclose(state);
+        }
+    }
+    return 0;
+}
 
 /* serial port modem lines on a pseudo-terminal */
 int ioctl(int fd, unsigned long request, ...)
