@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Threading;
 
 namespace Tools
@@ -31,7 +30,10 @@ namespace Tools
                     catch (Exception) { values = null; }
                     if (values == null)
                         continue;
-                    writer.WriteLine(Now() + "," + string.Join(",", values.Select(v => v.ToString(CultureInfo.InvariantCulture))));
+                    string line = Now().ToString();
+                    foreach (double value in values)
+                        line += "," + value.ToString(CultureInfo.InvariantCulture);
+                    writer.WriteLine(line);
                     writer.Flush();
                 }
             }
@@ -46,7 +48,11 @@ namespace Tools
             {
                 stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
-            catch (Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
+            catch (FileNotFoundException)
+            {
+                return samples;
+            }
+            catch (DirectoryNotFoundException)
             {
                 return samples;
             }
@@ -58,7 +64,13 @@ namespace Tools
                 {
                     string[] fields = line.Split(',');
                     if (fields.Length > 1)
-                        samples[long.Parse(fields[0])] = fields.Skip(1).Select(f => double.Parse(f, CultureInfo.InvariantCulture)).ToArray();
+                    {
+                        long time = long.Parse(fields[0]);
+                        double[] values = new double[fields.Length - 1];
+                        for (int i = 1; i < fields.Length; i++)
+                            values[i - 1] = double.Parse(fields[i], CultureInfo.InvariantCulture);
+                        samples[time] = values;
+                    }
                 }
             }
             return samples;

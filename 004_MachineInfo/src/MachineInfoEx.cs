@@ -30,7 +30,10 @@ namespace MachineInfo
         /// <summary>Highest clock speed of the processor, in MHz.</summary>
         public static uint cpuMaxClockSpeed()
         {
-            return Convert.ToUInt32(Query("Win32_Processor", "MaxClockSpeed") ?? 0u);
+            object speed = Query("Win32_Processor", "MaxClockSpeed");
+            if (speed == null)
+                return 0;
+            return Convert.ToUInt32(speed);
         }
 
         public static string MachineType()
@@ -61,7 +64,10 @@ namespace MachineInfo
         /// <summary>Physical memory, in bytes.</summary>
         public static ulong memorySize()
         {
-            return Convert.ToUInt64(Query("Win32_ComputerSystem", "TotalPhysicalMemory") ?? 0ul);
+            object memory = Query("Win32_ComputerSystem", "TotalPhysicalMemory");
+            if (memory == null)
+                return 0;
+            return Convert.ToUInt64(memory);
         }
 
         public static int GetNumberOfDisk()

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Linq;
 using System.Threading;
 using Tools;
 
@@ -21,7 +20,7 @@ namespace CounterReaders
             {
                 if (PerformanceCounterCategory.Exists(category) &&
                     PerformanceCounterCategory.CounterExists(counterName, category) &&
-                    new PerformanceCounterCategory(category).GetInstanceNames().Contains(instance))
+                    Array.IndexOf(new PerformanceCounterCategory(category).GetInstanceNames(), instance) >= 0)
                     counter = new PerformanceCounter(category, counterName, instance, true);
             }
             catch (Exception)

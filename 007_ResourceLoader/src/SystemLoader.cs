@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using PowerCfg;
 using PwrTest;
@@ -32,7 +31,13 @@ namespace ResourceLoader
         /// <summary>Length of all the profiles read, in seconds.</summary>
         public int ProfileLength
         {
-            get { return steps.Sum(s => s.Seconds); }
+            get
+            {
+                int seconds = 0;
+                foreach (Step step in steps)
+                    seconds += step.Seconds;
+                return seconds;
+            }
         }
 
         /// <summary>Reads every profile in the folder, in name order; none when the folder is missing.</summary>
@@ -41,13 +46,18 @@ namespace ResourceLoader
             steps.Clear();
             if (!Directory.Exists(folder))
                 return;
-            foreach (string file in Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal))
+            string[] files = Directory.GetFiles(folder);
+            Array.Sort(files, StringComparer.Ordinal);
+            foreach (string file in files)
                 foreach (string line in File.ReadAllLines(file))
                 {
                     string text = line.Split('#')[0].Trim();
                     if (text.Length == 0)
                         continue;
-                    double[] fields = text.Split(',').Select(f => double.Parse(f, CultureInfo.InvariantCulture)).ToArray();
+                    string[] parts = text.Split(',');
+                    double[] fields = new double[parts.Length];
+                    for (int i = 0; i < parts.Length; i++)
+                        fields[i] = double.Parse(parts[i], CultureInfo.InvariantCulture);
                     steps.Add(new Step { Seconds = (int)fields[0], CpuPercent = fields[1], DiskMBps = fields[2] });
                 }
         }
@@ -58,10 +68,13 @@ namespace ResourceLoader
             cpuLoaders = Environment.ProcessorCount;
             diskFile = Path.Combine(Path.GetTempPath(), "diskload" + Environment.MachineName + ".tmp");
             cpuStates cpu = PwrTestEx.cpuInfo[0];
+            string[] states = new string[cpu.number_of_pState];
+            for (int k = 0; k < states.Length; k++)
+                states[k] = cpu.pState[k].freq + "MHz@" + cpu.pState[k].purcent + "%";
             File.WriteAllLines(syscharPath, new[]
             {
                 "Processors," + cpuLoaders,
-                "PStates," + string.Join(";", cpu.pState.Take(cpu.number_of_pState).Select(s => s.freq + "MHz@" + s.purcent + "%")),
+                "PStates," + string.Join(";", states),
                 "DiskLoadFile," + diskFile
             });
         }
@@ -110,8 +123,9 @@ namespace ResourceLoader
                     return;
                 if (verbose)
                     Console.WriteLine("Load " + step.CpuPercent + "% CPU, " + step.DiskMBps + " MB/s disk, " + seconds + " s");
-                List<Thread> loaders = Enumerable.Range(0, cpuLoaders)
-                    .Select(i => new Thread(() => LoadCpu(step.CpuPercent, seconds))).ToList();
+                List<Thread> loaders = new List<Thread>();
+                for (int i = 0; i < cpuLoaders; i++)
+                    loaders.Add(new Thread(() => LoadCpu(step.CpuPercent, seconds)));
                 loaders.Add(new Thread(() => LoadDisk(step.DiskMBps, seconds)));
                 loaders.ForEach(t => t.Start());
                 loaders.ForEach(t => t.Join());

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using Tools;
@@ -33,12 +32,18 @@ namespace MonitorPwr
 
         public static byte[] GetBrightnessLevels()
         {
-            return (byte[])Brightness("Level") ?? new byte[0];
+            byte[] levels = (byte[])Brightness("Level");
+            if (levels == null)
+                levels = new byte[0];
+            return levels;
         }
 
         public static int GetBrightness()
         {
-            return Convert.ToInt32(Brightness("CurrentBrightness") ?? 100);
+            object current = Brightness("CurrentBrightness");
+            if (current == null)
+                return 100;
+            return Convert.ToInt32(current);
         }
 
         public static void SetBrightness(byte level)
@@ -96,7 +101,11 @@ namespace MonitorPwr
         /// <summary>Thread body: writes monitor.csv once a second for the profile duration.</summary>
         public static void StoreStatusTrace()
         {
-            brightness = Convert.ToInt32(Brightness("CurrentBrightness") ?? 0);
+            object current = Brightness("CurrentBrightness");
+            if (current == null)
+                brightness = 0;
+            else
+                brightness = Convert.ToInt32(current);
             TraceFile.Log(Path.Combine(outPath, "monitor.csv"), profileDuration, 1,
                 () => new double[] { monitorOn ? 1 : 0, brightness });
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using Tools;
 
@@ -70,11 +69,13 @@ namespace PowerTracer
             for (int r = 0; r < repetitions; r++)
             {
                 loaded = true;
-                Thread[] cores = Enumerable.Range(0, Environment.ProcessorCount).Select(i => new Thread(() =>
-                {
-                    Stopwatch clock = Stopwatch.StartNew();
-                    while (clock.ElapsedMilliseconds < phaseSeconds * 1000L) { }
-                })).ToArray();
+                Thread[] cores = new Thread[Environment.ProcessorCount];
+                for (int i = 0; i < cores.Length; i++)
+                    cores[i] = new Thread(() =>
+                    {
+                        Stopwatch clock = Stopwatch.StartNew();
+                        while (clock.ElapsedMilliseconds < phaseSeconds * 1000L) { }
+                    });
                 Array.ForEach(cores, c => c.Start());
                 Array.ForEach(cores, c => c.Join());
                 loaded = false;
@@ -87,33 +88,79 @@ namespace PowerTracer
         /// <summary>Learns the filter from a "time,watts,load" trace.</summary>
         public PowerMeterFilter ObtainFilterParameters(string path, FilterLearnMethod method)
         {
-            KeyValuePair<long, double[]>[] trace = TraceFile.Read(path).ToArray();
-            double[] watts = trace.Select(s => s.Value[0]).ToArray();
-            bool[] load = trace.Select(s => s.Value[1] > 0).ToArray();
-            int n = watts.Length;
-            PowerMeterFilter filter = new PowerMeterFilter();
-            List<int> changes = Enumerable.Range(1, Math.Max(0, n - 1)).Where(i => watts[i] != watts[i - 1]).ToList();
-            if (changes.Count > 1)
-                filter.DownSamplingPeriod = changes.Skip(1).Select((c, k) => c - changes[k])
-                    .GroupBy(g => g).OrderByDescending(g => g.Count()).ThenBy(g => g.Key).First().Key;
-            filter.OffsetStartTimestamp = changes.Count > 0 ? trace[changes[0]].Key : n > 0 ? trace[0].Key : 0;
-
-            double busy = Median(watts.Where((w, i) => load[i]));
-            double idle = Median(watts.Where((w, i) => !load[i]));
-            List<int> lags = new List<int>(), updates = new List<int>();
-            foreach (int step in Enumerable.Range(1, Math.Max(0, n - 1)).Where(i => load[i] && !load[i - 1]))
+            SortedDictionary<long, double[]> trace = TraceFile.Read(path);
+            int n = trace.Count;
+            long[] times = new long[n];
+            double[] watts = new double[n];
+            bool[] load = new bool[n];
+            List<double> busyWatts = new List<double>(), idleWatts = new List<double>();
+            int index = 0;
+            foreach (KeyValuePair<long, double[]> sample in trace)
             {
-                int response = Enumerable.Range(step, n - step).FirstOrDefault(j => watts[j] > idle + 0.1 * (busy - idle));
-                int level = Enumerable.Range(step, n - step).FirstOrDefault(j => watts[j] >= idle + 0.9 * (busy - idle));
+                times[index] = sample.Key;
+                watts[index] = sample.Value[0];
+                load[index] = sample.Value[1] > 0;
+                if (load[index])
+                    busyWatts.Add(watts[index]);
+                else
+                    idleWatts.Add(watts[index]);
+                index++;
+            }
+            PowerMeterFilter filter = new PowerMeterFilter();
+            List<int> changes = new List<int>();
+            for (int i = 1; i < n; i++)
+                if (watts[i] != watts[i - 1])
+                    changes.Add(i);
+            if (changes.Count > 1)
+            {
+                Dictionary<int, int> gaps = new Dictionary<int, int>();
+                for (int k = 1; k < changes.Count; k++)
+                {
+                    int gap = changes[k] - changes[k - 1];
+                    int seen;
+                    gaps.TryGetValue(gap, out seen);
+                    gaps[gap] = seen + 1;
+                }
+                int most = 0;
+                foreach (KeyValuePair<int, int> gap in gaps)
+                    if (gap.Value > most || (gap.Value == most && gap.Key < filter.DownSamplingPeriod))
+                    {
+                        filter.DownSamplingPeriod = gap.Key;
+                        most = gap.Value;
+                    }
+            }
+            filter.OffsetStartTimestamp = changes.Count > 0 ? times[changes[0]] : n > 0 ? times[0] : 0;
+
+            double busy = Median(busyWatts);
+            double idle = Median(idleWatts);
+            List<int> lags = new List<int>();
+            List<double> updates = new List<double>();
+            for (int step = 1; step < n; step++)
+            {
+                if (!load[step] || load[step - 1])
+                    continue;
+                int response = 0, level = 0;
+                for (int j = step; j < n && response == 0; j++)
+                    if (watts[j] > idle + 0.1 * (busy - idle))
+                        response = j;
+                for (int j = step; j < n && level == 0; j++)
+                    if (watts[j] >= idle + 0.9 * (busy - idle))
+                        level = j;
                 if (response == 0 || level == 0)
                     continue;
                 lags.Add(response - step);
-                updates.Add(changes.Count(c => c > response && c <= level));
+                int count = 0;
+                foreach (int c in changes)
+                    if (c > response && c <= level)
+                        count++;
+                updates.Add(count);
             }
             if (lags.Count > 0)
             {
-                filter.OffsetStart = lags.Min();
-                filter.AveragingPeriods = Math.Max(1, (int)Median(updates.Select(u => (double)u)));
+                filter.OffsetStart = lags[0];
+                foreach (int lag in lags)
+                    filter.OffsetStart = Math.Min(filter.OffsetStart, lag);
+                filter.AveragingPeriods = Math.Max(1, (int)Median(updates));
             }
 
             int settle = filter.OffsetStart + (filter.AveragingPeriods + 1) * filter.DownSamplingPeriod;
@@ -127,8 +174,13 @@ namespace PowerTracer
             }
             if (errors.Count > 0)
             {
-                filter.BuiltInErrorAbsolute = errors.Max();
-                filter.BuiltInErrorAverage = errors.Average();
+                double sum = 0;
+                foreach (double error in errors)
+                {
+                    filter.BuiltInErrorAbsolute = Math.Max(filter.BuiltInErrorAbsolute, error);
+                    sum += error;
+                }
+                filter.BuiltInErrorAverage = sum / errors.Count;
             }
             return filter;
         }
@@ -139,7 +191,10 @@ namespace PowerTracer
         /// </summary>
         public static int FindOffset(double[] powerData, PowerMeterFilter filter)
         {
-            int first = Enumerable.Range(1, Math.Max(0, powerData.Length - 1)).FirstOrDefault(i => powerData[i] != powerData[i - 1]);
+            int first = 0;
+            for (int i = 1; i < powerData.Length && first == 0; i++)
+                if (powerData[i] != powerData[i - 1])
+                    first = i;
             return powerData.Length - first;
         }
 
@@ -147,7 +202,10 @@ namespace PowerTracer
         public static double[] ApplyDownSampling(double[] data, int count, int period)
         {
             int start = data.Length - count;
-            return Enumerable.Range(0, count / period).Select(j => data[start + j * period]).ToArray();
+            double[] sampled = new double[count / period];
+            for (int j = 0; j < sampled.Length; j++)
+                sampled[j] = data[start + j * period];
+            return sampled;
         }
 
         /// <summary>
@@ -159,7 +217,8 @@ namespace PowerTracer
         {
             int start = rows.Length - count;
             int period = filter.DownSamplingPeriod;
-            return Enumerable.Range(0, count / period).Select(j =>
+            double[][] filtered = new double[count / period][];
+            for (int j = 0; j < filtered.Length; j++)
             {
                 int end = Math.Min(rows.Length, Math.Max(1, start + j * period - filter.OffsetStart + 1));
                 int from = Math.Max(0, end - filter.AveragingPeriods * period);
@@ -168,13 +227,15 @@ namespace PowerTracer
                     for (int c = 0; c < columns; c++)
                         row[c] += rows[i][c] / (end - from);
                 row[baseColumn] = 1;
-                return row;
-            }).ToArray();
+                filtered[j] = row;
+            }
+            return filtered;
         }
 
-        static double Median(IEnumerable<double> values)
+        static double Median(List<double> values)
         {
-            double[] sorted = values.OrderBy(v => v).ToArray();
+            double[] sorted = values.ToArray();
+            Array.Sort(sorted);
             return sorted.Length == 0 ? 0 : sorted[sorted.Length / 2];
         }
     }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using Tools;
 
 namespace PowerTracer
@@ -23,8 +22,15 @@ namespace PowerTracer
         /// <summary>Writes the first columns of each row as a CSV line.</summary>
         public static void WriteToCSV(double[][] data, int columns, string filename)
         {
-            File.WriteAllLines(filename, data.Select(row =>
-                string.Join(",", row.Take(columns).Select(v => v.ToString(CultureInfo.InvariantCulture)))));
+            string[] lines = new string[data.Length];
+            for (int r = 0; r < data.Length; r++)
+            {
+                string[] values = new string[Math.Min(columns, data[r].Length)];
+                for (int c = 0; c < values.Length; c++)
+                    values[c] = data[r][c].ToString(CultureInfo.InvariantCulture);
+                lines[r] = string.Join(",", values);
+            }
+            File.WriteAllLines(filename, lines);
         }
     }
 
@@ -46,10 +52,13 @@ namespace PowerTracer
             SortedDictionary<long, double[]> power = TraceFile.Read(Path.Combine(tracePath, "power.csv"));
             SortedDictionary<long, double[]> monitor = TraceFile.Read(Path.Combine(tracePath, "monitor.csv"));
             SortedDictionary<long, double[]> disk = TraceFile.Read(Path.Combine(counterPath, "diskBW.csv"));
-            var cpu = Enumerable.Range(0, Environment.ProcessorCount)
-                .Select(i => TraceFile.Read(Path.Combine(counterPath, "cpuPerPeriod" + i + ".csv"))).ToArray();
-            var freq = Enumerable.Range(0, Environment.ProcessorCount)
-                .Select(i => TraceFile.Read(Path.Combine(counterPath, "cpuFreq" + i + ".csv"))).ToArray();
+            SortedDictionary<long, double[]>[] cpu = new SortedDictionary<long, double[]>[Environment.ProcessorCount];
+            SortedDictionary<long, double[]>[] freq = new SortedDictionary<long, double[]>[Environment.ProcessorCount];
+            for (int i = 0; i < cpu.Length; i++)
+            {
+                cpu[i] = TraceFile.Read(Path.Combine(counterPath, "cpuPerPeriod" + i + ".csv"));
+                freq[i] = TraceFile.Read(Path.Combine(counterPath, "cpuFreq" + i + ".csv"));
+            }
 
             long monitorStart = long.MinValue;
             double[] monitorBefore = null;
@@ -73,7 +82,12 @@ namespace PowerTracer
                         continue;
                     int state = p - 1;
                     if (freq[i].TryGetValue(t, out mhz))
-                        state = Enumerable.Range(0, p).OrderBy(k => Math.Abs(psFreq[k] - mhz[0])).First();
+                    {
+                        state = 0;
+                        for (int k = 1; k < p; k++)
+                            if (Math.Abs(psFreq[k] - mhz[0]) < Math.Abs(psFreq[state] - mhz[0]))
+                                state = k;
+                    }
                     row[state] += util[0];
                     if (state < p - 1)
                         row[p + state] += 1;
@@ -118,7 +132,9 @@ namespace PowerTracer
             double[,] r = new double[columns, columns];
             for (int c = 0; c < columns; c++)
             {
-                double[] v = Enumerable.Range(0, rows).Select(i => matrix.ComponentData[i][c]).ToArray();
+                double[] v = new double[rows];
+                for (int i = 0; i < rows; i++)
+                    v[i] = matrix.ComponentData[i][c];
                 double norm = Math.Sqrt(Dot(v, v));
                 for (int k = 0; k < q.Count; k++)
                 {
@@ -131,10 +147,13 @@ namespace PowerTracer
                 if (norm == 0 || rest <= 1e-9 * norm)
                     continue;
                 r[q.Count, q.Count] = rest;
-                q.Add(v.Select(x => x / rest).ToArray());
+                for (int i = 0; i < rows; i++)
+                    v[i] /= rest;
+                q.Add(v);
                 kept.Add(c);
             }
-            double[] y = matrix.PowerData.Take(rows).ToArray();
+            double[] y = new double[rows];
+            Array.Copy(matrix.PowerData, y, rows);
             double[] solution = new double[q.Count];
             for (int k = q.Count - 1; k >= 0; k--)
             {
