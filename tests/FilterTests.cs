@@ -12,12 +12,13 @@ namespace Tests
         const long Start = 1700000000;
 
         /// <summary>
-        /// A battery's figure over a stepped load (21 s loaded, 21 s idle): 10 W idle, 30 W loaded,
-        /// updated at times ≡ Phase (mod Period) to the mean power over the period ending Lag s before.
+        /// A battery's figure over a stepped load (20 s loaded, 20 s idle, so every step meets the updates
+        /// at the same phase): 10 W idle, 30 W loaded, updated at times ≡ Phase (mod Period) to the mean
+        /// power over the period ending Lag s before.
         /// </summary>
         static void Stepped(int seconds, out double[] power, out double[] figure, out bool[] load)
         {
-            load = Enumerable.Range(0, seconds).Select(i => i / 21 % 2 == 1).ToArray();
+            load = Enumerable.Range(0, seconds).Select(i => i / 20 % 2 == 1).ToArray();
             double[] truth = load.Select(l => l ? 30.0 : 10.0).ToArray();
             power = truth;
             figure = new double[seconds];
@@ -34,7 +35,7 @@ namespace Tests
             Stepped(420, out power, out figure, out load);
             string path = Path.Combine(Stubs.TempDir(), "pmcrTrace.csv");
             File.WriteAllLines(path, figure.Select((w, i) => (Start + i) + "," + w + "," + (load[i] ? 1 : 0)));
-            PowerMeterFilter filter = new PowerMeterCharacterizer(MachineType.BatteryAVGMachine, 21, 10)
+            PowerMeterFilter filter = new PowerMeterCharacterizer(MachineType.BatteryAVGMachine, 20, 10)
                 .ObtainFilterParameters(path, FilterLearnMethod.LocalMinima);
             Assert.Equal(Period, filter.DownSamplingPeriod);
             Assert.Equal(Lag, filter.OffsetStart);

@@ -13,7 +13,7 @@ namespace PowerTracer
         BatteryAVGMachine
     }
 
-    /// <summary>How the lag is taken from the load steps: the smallest response time seen.</summary>
+    /// <summary>How the lag is taken from the load steps: the shift of the load with the least error at the figure's updates.</summary>
     public enum FilterLearnMethod
     {
         LocalMinima
@@ -24,7 +24,7 @@ namespace PowerTracer
     {
         /// <summary>Seconds between changes of the figure.</summary>
         public int DownSamplingPeriod = 1;
-        /// <summary>Seconds from a load change to the figure's first response.</summary>
+        /// <summary>Seconds before an update at which the period the figure averages ends.</summary>
         public int OffsetStart;
         /// <summary>Trace time (Unix seconds) of the figure's first change: the phase of its updates.</summary>
         public long OffsetStartTimestamp;
@@ -133,7 +133,6 @@ namespace PowerTracer
 
             double busy = Median(busyWatts);
             double idle = Median(idleWatts);
-            List<int> lags = new List<int>();
             List<double> updates = new List<double>();
             for (int step = 1; step < n; step++)
             {
@@ -148,19 +147,37 @@ namespace PowerTracer
                         level = j;
                 if (response == 0 || level == 0)
                     continue;
-                lags.Add(response - step);
                 int count = 0;
                 foreach (int c in changes)
                     if (c > response && c <= level)
                         count++;
                 updates.Add(count);
             }
-            if (lags.Count > 0)
-            {
-                filter.OffsetStart = lags[0];
-                foreach (int lag in lags)
-                    filter.OffsetStart = Math.Min(filter.OffsetStart, lag);
+            if (updates.Count > 0)
                 filter.AveragingPeriods = Math.Max(1, (int)Median(updates));
+            // The lag, shorter than a phase: the figure at each update against the mean load over the
+            // period ending lag seconds before; the steps' phase on the update grid doesn't count.
+            double least = double.MaxValue;
+            int period = filter.DownSamplingPeriod;
+            for (int lag = 0; lag < phaseSeconds && changes.Count > 0; lag++)
+            {
+                double error = 0;
+                for (int u = changes[0]; u < n; u += period)
+                {
+                    if (u < phaseSeconds + period)
+                        continue;
+                    double share = 0;
+                    for (int i = u - lag - period + 1; i <= u - lag; i++)
+                        if (load[i])
+                            share += 1.0 / period;
+                    double miss = watts[u] - idle - share * (busy - idle);
+                    error += miss * miss;
+                }
+                if (error < least)
+                {
+                    least = error;
+                    filter.OffsetStart = lag;
+                }
             }
 
             int settle = filter.OffsetStart + (filter.AveragingPeriods + 1) * filter.DownSamplingPeriod;

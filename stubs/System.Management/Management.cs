@@ -5,8 +5,8 @@
 // "brightness" (what WmiSetBrightness last set) and "discharge base perCpu perBrightness period",
 // a battery discharge rate in mW that follows this machine's CPU load (/proc/stat) and the
 // brightness while the monitor stand-in's state file (MONITOR_STATE, by default /tmp/monitor-state;
-// see stubs/win32) says on, or is missing, and changes only every period seconds, as a battery's
-// figure does.
+// see stubs/win32) says on, or is missing, and changes only every period seconds, to their average
+// over the period before, as a battery's figure does.
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
@@ -85,6 +85,8 @@ namespace System.Management
         static bool brightnessRead;
         static long lastWindow = -1, lastBusy, lastTotal;
         static uint lastRate;
+        static double displaySum;
+        static int displayReads;
 
         internal static List<ManagementObject> Load()
         {
@@ -135,24 +137,29 @@ namespace System.Management
             }
         }
 
-        /// <summary>base + perCpu * CPU load (% of the whole machine) + perBrightness * brightness while the monitor is on, in mW.</summary>
+        /// <summary>base + perCpu * CPU load (% of the whole machine) + perBrightness * brightness while the monitor is on, in mW, averaged over the last period.</summary>
         static uint DischargeRate(string rule)
         {
             double[] r = rule.Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
             long window = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / (long)r[3];
             lock (typeof(Machine))
             {
+                double display = MonitorOn() ? r[2] * Brightness : 0;
                 if (window != lastWindow)
                 {
                     long[] jiffies = File.ReadLines("/proc/stat").First().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
                         .Skip(1).Select(long.Parse).ToArray();
                     long total = jiffies.Sum(), busy = total - jiffies[3] - jiffies[4];
                     double load = total > lastTotal && lastWindow >= 0 ? 100.0 * (busy - lastBusy) / (total - lastTotal) : 0;
-                    lastRate = (uint)(r[0] + r[1] * load + (MonitorOn() ? r[2] * Brightness : 0));
+                    lastRate = (uint)(r[0] + r[1] * load + (displayReads > 0 ? displaySum / displayReads : display));
+                    displaySum = 0;
+                    displayReads = 0;
                     lastWindow = window;
                     lastBusy = busy;
                     lastTotal = total;
                 }
+                displaySum += display;
+                displayReads++;
                 return lastRate;
             }
         }
