@@ -66,20 +66,28 @@ namespace Tests
             return machine.Substring(monitor, machine.IndexOf("[root") - monitor);
         }
 
-        /// <summary>Answers every message box the window shows with its Yes or OK button, until disposed.</summary>
-        static CancellationTokenSource Answer()
+        /// <summary>Answers every message box the window shows with the named button (Yes by default) or OK, until disposed.</summary>
+        sealed class Answer : IDisposable
         {
-            CancellationTokenSource stop = new CancellationTokenSource();
-            new Thread(() =>
+            volatile bool stopped;
+
+            public Answer(string answer = "Yes")
             {
-                while (!stop.IsCancellationRequested)
+                new Thread(() =>
                 {
-                    Thread.Sleep(300);
-                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
-                        box.BeginInvoke((MethodInvoker)(() => Find<Button>(box, b => b.Text == "Yes" || b.Text == "OK").PerformClick()));
-                }
-            }) { IsBackground = true }.Start();
-            return stop;
+                    while (!stopped)
+                    {
+                        Thread.Sleep(300);
+                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+                            box.BeginInvoke((MethodInvoker)(() => Find<Button>(box, b => b.Text == answer || b.Text == "OK").PerformClick()));
+                    }
+                }) { IsBackground = true }.Start();
+            }
+
+            public void Dispose()
+            {
+                stopped = true;
+            }
         }
 
         static T Find<T>(Control parent, Func<T, bool> match) where T : Control
@@ -170,6 +178,75 @@ namespace Tests
             Assert.Contains("<HostName>" + File.ReadAllLines(Path.Combine(data, "machineGUID.txt"))[0] + "</HostName>", upload);
         }
 
+        /// <summary>
+        /// Start and Yes in the window calibrates the desktop through its meter. The one monitor WMI
+        /// reports gets the one fitted base, taken off the system base, as in command mode; with the
+        /// cloud service down the model is kept, and no machine ID is saved for later runs.
+        /// </summary>
+        [Fact]
+        public void CalibrationInTheWindowFitsTheMonitorAndSavesNoIDWithoutTheService()
+        {
+            Setup("desktop", m => m);
+            using (Stubs.Meter("/dev/ttyUSB7"))
+            using (new Answer())
+            OnUi(() =>
+            {
+                using (CalibrationForm form = new CalibrationForm())
+                {
+                    form.Show();
+                    Named<Button>(form, "RunCalibration").PerformClick();
+                    Application.Run(form);
+                }
+            });
+            PowerModel fitted;
+            using (StreamReader reader = new StreamReader(Path.Combine(CalibrationForm.defaultPath, "PowerModel" + Environment.MachineName + ".xml")))
+                fitted = (PowerModel)new XmlSerializer(typeof(PowerModel)).Deserialize(reader);
+            Assert.Single(fitted.monitorBase);
+            Assert.InRange(fitted.systemBase, 15, 25); // the meter's 40 W base less the monitor's 20 W
+            Assert.False(File.Exists(Path.Combine(CalibrationForm.defaultPath, "machineGUID.txt")));
+        }
+
+        /// <summary>Clicks Start in the window with the meter once `before` has run, answers the warning and gives the worker 15 s; returns the status box.</summary>
+        static string Start(Action before, string answer)
+        {
+            Setup("desktop", m => m);
+            string status = null;
+            using (Stubs.Meter("/dev/ttyUSB7"))
+            using (new Answer(answer))
+            OnUi(() =>
+            {
+                using (CalibrationForm form = new CalibrationForm())
+                {
+                    TextBox console = Named<TextBox>(form, "CalibrationConsole");
+                    form.Show();
+                    before();
+                    Named<Button>(form, "RunCalibration").PerformClick();
+                    for (int i = 0; i < 150; i++)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(100);
+                    }
+                    status = console.Text;
+                }
+            });
+            return status;
+        }
+
+        /// <summary>A Start that cannot calibrate uploads nothing and shows no closing message: the worker fails, the meter is gone, or the user says No.</summary>
+        [Fact]
+        public void StartThatCannotCalibrateUploadsNothing()
+        {
+            string failed = Start(() => Directory.Delete(CalibrationForm.defaultPath, true), "Yes");
+            Assert.Contains("Calibration failed", failed);
+            Assert.DoesNotContain("Uploading", failed);
+            string noMeter = Start(() => File.Delete("/dev/ttyUSB7"), "Yes");
+            Assert.Contains("Battery information could not be accessed", noMeter);
+            Assert.DoesNotContain("Uploading", noMeter);
+            string refused = Start(() => { }, "No");
+            Assert.DoesNotContain("Wattsup trace starting", refused);
+            Assert.DoesNotContain("Uploading", refused);
+        }
+
         [Fact]
         public void StartOnBatteryEnablesStartAndCountsTheBatteryMinutesInTheTotal()
         {
@@ -191,7 +268,7 @@ namespace Tests
         public void StartRefusesABatteryOnMains()
         {
             Setup("laptop", m => m.Replace("PowerOnline boolean false", "PowerOnline boolean true"));
-            using (Answer())
+            using (new Answer())
             OnUi(() =>
             {
                 using (CalibrationForm form = new CalibrationForm())

@@ -106,6 +106,9 @@ namespace Calibration
         [DllImport("kernel32.dll")]
         static extern bool PowerClearRequest(IntPtr PowerRequestHandle, PowerRequestType RequestType);
 
+        [DllImport("kernel32.dll")]
+        static extern bool CloseHandle(IntPtr hObject);
+
         private PowerModel powerModel = new PowerModel();
         private string powermodelstring = "";
 
@@ -544,6 +547,11 @@ namespace Calibration
         /// <param name="e"></param>
         private void CpuCalibration_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A worker that failed, or stopped before calibrating, leaves no model to upload.
+            if (e.Error != null)
+                CalibrationConsoleUpdate("Calibration failed: " + e.Error.Message + "\r\n");
+            if (e.Error != null || e.Cancelled)
+                return;
             DialogResult uploadResult = DialogResult.No;
             if (!dontAsk)
                 uploadResult = MessageBox.Show("Would to like to upload your data to the joulemeter website?", "Question", MessageBoxButtons.YesNo);
@@ -559,7 +567,8 @@ namespace Calibration
                     string machineIDPath = Path.Combine(defaultPath, machineIDFilename);
                     // The machine ID is reused from the local file when present. Otherwise one is
                     // requested from the service. It is written back afterwards so later runs keep
-                    // the same ID. If the request fails, a null ID is uploaded and saved.
+                    // the same ID. If the request fails, the upload goes without an ID and none is
+                    // saved, so a later run asks again.
                     if (File.Exists(machineIDPath))
                     {
                         StreamReader idReader = new StreamReader(machineIDPath);
@@ -567,7 +576,7 @@ namespace Calibration
                         machineID = idReader.ReadLine();
                         idReader.Close();
                     }
-                    else
+                    if (String.IsNullOrEmpty(machineID))
                     {
                         try
                         {
@@ -601,16 +610,17 @@ namespace Calibration
                         CalibrationConsoleUpdate("Upload to cloud failed\r\n");
                     }
 
-                    try
-                    {
-                        StreamWriter idWriter = new StreamWriter(machineIDPath);
-                        idWriter.WriteLine(machineID);
-                        idWriter.Close();
-                    }
-                    catch
-                    {
-                        CalibrationConsoleUpdate("Unable to save machineID to local directory: " + machineIDPath + "\r\n");
-                    }
+                    if (!String.IsNullOrEmpty(machineID))
+                        try
+                        {
+                            StreamWriter idWriter = new StreamWriter(machineIDPath);
+                            idWriter.WriteLine(machineID);
+                            idWriter.Close();
+                        }
+                        catch
+                        {
+                            CalibrationConsoleUpdate("Unable to save machineID to local directory: " + machineIDPath + "\r\n");
+                        }
                 }
                 catch
                 {
@@ -695,6 +705,8 @@ namespace Calibration
             if (result == DialogResult.No && !cmdMode)
             {
                 Application.Exit();
+                e.Cancel = true;
+                return;
             }
             //create loaders based on system information
             loader.CreateLoaders((Path.Combine(defaultPath,syscharFilename)));
@@ -727,6 +739,7 @@ namespace Calibration
                     if (!batteryReader.BatteryFound)
                     {
                         CalibrationConsoleUpdate("Battery information could not be accessed or found.\r\n");
+                        e.Cancel = true;
                         return;
                     }
                     else
@@ -735,6 +748,7 @@ namespace Calibration
                         if (!batteryReader.OnBattery())
                         {
                             CalibrationConsoleUpdate("The system need to be running on the battery.\r\n");
+                            e.Cancel = true;
                             return;
                         }
                     }
@@ -786,7 +800,7 @@ namespace Calibration
             //for Win7 its <0,ProcessorNumber>
             //for win8 its PPM_Processor_<ProcessorNumber>
                 // Preventing sleep.
-                if (Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 1)
+                if (Environment.OSVersion.Version >= new Version(6, 1))
                 {
                     var contextSimpleString = "Power calibration in progress";
 
@@ -1224,10 +1238,11 @@ namespace Calibration
             /// win7 wait for client
             if (Environment.OSVersion.Version.Major >= 6)
             {
-                if (Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 1)
+                if (Environment.OSVersion.Version >= new Version(6, 1))
                 {
                     PowerClearRequest(PowerRequest, PowerRequestType.PowerRequestSystemRequired);
                     PowerClearRequest(PowerRequest, PowerRequestType.PowerRequestDisplayRequired);
+                    CloseHandle(PowerRequest);
                 }
 
 
@@ -1238,14 +1253,13 @@ namespace Calibration
         }
 
         /// <summary>
-        /// Counts monitors reported by WMI that have a PNP device ID. Each one found appends a 0 to
-        /// powerModel.monitorBase, so the count is that list's length, including any entries
-        /// already there.
+        /// Counts monitors reported by WMI that have a PNP device ID.
         /// </summary>
         int MonitorCount()
         {
             /// log monitor information
             bool debug = false;
+            int count = 0;
             ManagementObjectSearcher searcher = null;
             try
             {
@@ -1311,14 +1325,14 @@ namespace Calibration
                     {
                         if(debug)
                             CalibrationConsoleUpdate("Detected monitor " + DeviceID + " w/ diagonal " + DisplayDiagonalInInches + "\r\n");
-                        powerModel.monitorBase.Add(0);
+                        count++;
 
                     }
                 }
             }
             if (debug)
-                CalibrationConsoleUpdate(powerModel.monitorBase.Count + " monitors found");
-            return powerModel.monitorBase.Count;
+                CalibrationConsoleUpdate(count + " monitors found");
+            return count;
         }
 
         /// <summary>
@@ -1433,15 +1447,13 @@ namespace Calibration
                 // 32 bit message length has 32 bytes header + n arbitrary bytes of data. 
                 //The 32 byte header just happens to match the first 32 bytes of data in the 
                 //message you will receive in your wndproc for a 32 bit client 
-                if (m.LParam.ToInt32() != 0) // 32 bit part
+                if (m.LParam != IntPtr.Zero) // 32 bit part
                 {
                     POWERBROADCAST_SETTING pbs =
                        (POWERBROADCAST_SETTING)Marshal.PtrToStructure(m.LParam, typeof(POWERBROADCAST_SETTING));
                     // The setting data starts immediately after the header. For example, with a
-                    // 20-byte header and LParam at 0x1000, the data pointer is 0x1014. The pointer
-                    // is built through an int cast, so it assumes the payload address fits in 32
-                    // bits.
-                    IntPtr data = new IntPtr((int)m.LParam + Marshal.SizeOf(pbs));
+                    // 20-byte header and LParam at 0x1000, the data pointer is 0x1014.
+                    IntPtr data = new IntPtr(m.LParam.ToInt64() + Marshal.SizeOf(pbs));
                     MonitorPwrEx.ProcessMessage(pbs.PowerSetting, data);
                 }
             }

@@ -157,10 +157,8 @@ namespace PwrTest
 						// If there are not enough states for all cpus i.e. in xen only state for cpu0 is set
 						// then we fix the states for all cpus
 						if (cpu_ind < Environment.ProcessorCount) {
-							// Starts at cpu_ind-1 so the last parsed core is also overwritten with
-							// core 0's states; only frequencies, ids and percents are copied,
-							// number_of_pState stays unchanged on the filled cores.
-							for (int i=cpu_ind-1; i < Environment.ProcessorCount; i++) {
+							for (int i=cpu_ind; i < Environment.ProcessorCount; i++) {
+								cpuInfo[i].number_of_pState = cpuInfo[0].number_of_pState;
 								for (int j=0; j < cpuInfo[0].number_of_pState; j++) {
 									cpuInfo[i].pState[j].freq = cpuInfo[0].pState[j].freq;
 									cpuInfo[i].pState[j].state_id = cpuInfo[0].pState[j].state_id;
@@ -248,7 +246,8 @@ namespace PwrTest
 						// If there are not enough states for all cpus i.e. in xen only state for cpu0 is set
 						// then we fix the states for all cpus
 						if (cpu_ind < Environment.ProcessorCount) {
-							for (int i=cpu_ind-1; i < Environment.ProcessorCount; i++) {
+							for (int i=cpu_ind; i < Environment.ProcessorCount; i++) {
+								cpuInfo[i].number_of_pState = cpuInfo[0].number_of_pState;
 								for (int j=0; j < cpuInfo[0].number_of_pState; j++) {
 									cpuInfo[i].pState[j].freq = cpuInfo[0].pState[j].freq;
 									cpuInfo[i].pState[j].state_id = cpuInfo[0].pState[j].state_id;

@@ -19,6 +19,7 @@
 void *PowerCreateRequest(void *context) { return (void *)1; }
 int PowerSetRequest(void *request, int type) { return 1; }
 int PowerClearRequest(void *request, int type) { return 1; }
+int CloseHandle(void *handle) { return 1; }
 
 /* user32 */
 void *RegisterPowerSettingNotification(void *recipient, void *setting, int flags) { return (void *)1; }
