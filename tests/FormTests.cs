@@ -106,6 +106,12 @@ namespace Tests
             return (T)form.Controls.Find(name, true)[0];
         }
 
+        static PowerModel Model(string file)
+        {
+            using (StreamReader reader = new StreamReader(file))
+                return (PowerModel)new XmlSerializer(typeof(PowerModel)).Deserialize(reader);
+        }
+
         static string Console(Form form)
         {
             return Named<TextBox>(form, "CalibrationConsole").Text;
@@ -164,9 +170,7 @@ namespace Tests
                 for (int i = 0; i < 300 && !File.Exists(Path.Combine(data, "machineGUID.txt")); i++)
                     Thread.Sleep(1000);
             string model = Path.Combine(data, "PowerModel" + Environment.MachineName + ".xml");
-            PowerModel fitted;
-            using (StreamReader reader = new StreamReader(model))
-                fitted = (PowerModel)new XmlSerializer(typeof(PowerModel)).Deserialize(reader);
+            PowerModel fitted = Model(model);
             Assert.Equal(3, fitted.numberOfPStates);
             Assert.InRange(fitted.cpuCoeffByFreq[1200], 0.12, 0.18);
             // Command mode keeps no monitor placeholder in monitorBase: its fitted value, above 1 W, is taken off the system base.
@@ -198,9 +202,7 @@ namespace Tests
                     Application.Run(form);
                 }
             });
-            PowerModel fitted;
-            using (StreamReader reader = new StreamReader(Path.Combine(CalibrationForm.defaultPath, "PowerModel" + Environment.MachineName + ".xml")))
-                fitted = (PowerModel)new XmlSerializer(typeof(PowerModel)).Deserialize(reader);
+            PowerModel fitted = Model(Path.Combine(CalibrationForm.defaultPath, "PowerModel" + Environment.MachineName + ".xml"));
             Assert.Single(fitted.monitorBase);
             Assert.InRange(fitted.systemBase, 15, 25); // the meter's 40 W base less the monitor's 20 W
             Assert.False(File.Exists(Path.Combine(CalibrationForm.defaultPath, "machineGUID.txt")));
