@@ -41,6 +41,7 @@ namespace Tests
         public void BatteryTraceRecordsTheDischargeRateInWatts()
         {
             Stubs.Machine("laptop");
+            MonitorPwr.MonitorPwrEx.SetBrightness(70); // the machine file's level, which a monitor test may have changed
             string folder = Stubs.TempDir();
             BatteryRoDReader battery = new BatteryRoDReader(folder, 2);
             Assert.True(battery.BatteryFound);

@@ -151,7 +151,7 @@ namespace System.Management
                         .Skip(1).Select(long.Parse).ToArray();
                     long total = jiffies.Sum(), busy = total - jiffies[3] - jiffies[4];
                     double load = total > lastTotal && lastWindow >= 0 ? 100.0 * (busy - lastBusy) / (total - lastTotal) : 0;
-                    lastRate = (uint)(r[0] + r[1] * load + (displayReads > 0 ? displaySum / displayReads : display));
+                    lastRate = (uint)(r[0] + r[1] * load + (displayReads > 0 && window == lastWindow + 1 ? displaySum / displayReads : display));
                     displaySum = 0;
                     displayReads = 0;
                     lastWindow = window;
