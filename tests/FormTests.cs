@@ -234,19 +234,20 @@ namespace Tests
             return status;
         }
 
-        /// <summary>A Start that cannot calibrate uploads nothing and shows no closing message: the worker fails, the meter is gone, or the user says No.</summary>
+        /// <summary>A Start that cannot calibrate uploads nothing and shows no closing message: the user says No, the worker fails, or the meter is gone.</summary>
         [Fact]
         public void StartThatCannotCalibrateUploadsNothing()
         {
+            // The refusal goes first: the meter-gone case leaves its progress worker calling into the window.
+            string refused = Start(() => { }, "No");
+            Assert.DoesNotContain("Wattsup trace starting", refused);
+            Assert.DoesNotContain("Uploading", refused);
             string failed = Start(() => Directory.Delete(CalibrationForm.defaultPath, true), "Yes");
             Assert.Contains("Calibration failed", failed);
             Assert.DoesNotContain("Uploading", failed);
             string noMeter = Start(() => File.Delete("/dev/ttyUSB7"), "Yes");
             Assert.Contains("Battery information could not be accessed", noMeter);
             Assert.DoesNotContain("Uploading", noMeter);
-            string refused = Start(() => { }, "No");
-            Assert.DoesNotContain("Wattsup trace starting", refused);
-            Assert.DoesNotContain("Uploading", refused);
         }
 
         [Fact]
