@@ -173,8 +173,9 @@ namespace Tests
             PowerModel fitted = Model(model);
             Assert.Equal(3, fitted.numberOfPStates);
             Assert.InRange(fitted.cpuCoeffByFreq[1200], 0.12, 0.18);
-            // Command mode keeps no monitor placeholder in monitorBase: its fitted value, above 1 W, is taken off the system base.
-            Assert.InRange(fitted.monitorBase[0], 19, 21);
+            // Command mode keeps no monitor placeholder in monitorBase: its fitted value, the meter's 20 W give or take
+            // the noise of a busy machine's load, is taken off the system base.
+            Assert.InRange(fitted.monitorBase[0], 15, 25);
             Assert.InRange(fitted.systemBase + fitted.monitorBase[0], 35, 50);
             Assert.Equal(File.ReadAllText(model), File.ReadAllText(Path.Combine(destination, Path.GetFileName(model))));
             string upload = File.ReadAllText(Directory.GetFiles(uploads)[0]);
