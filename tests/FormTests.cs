@@ -66,27 +66,33 @@ namespace Tests
             return machine.Substring(monitor, machine.IndexOf("[root") - monitor);
         }
 
-        /// <summary>Answers every message box the window shows with the named button (Yes by default) or OK, until disposed.</summary>
+        /// <summary>
+        /// Answers every message box the window shows with the named button (Yes by default) or OK, until disposed:
+        /// the flag is read after each wait and Dispose waits for the thread, so no later window's box gets this answer.
+        /// </summary>
         sealed class Answer : IDisposable
         {
             volatile bool stopped;
+            readonly Thread thread;
 
             public Answer(string answer = "Yes")
             {
-                new Thread(() =>
+                thread = new Thread(() =>
                 {
                     while (!stopped)
                     {
-                        Thread.Sleep(300);
                         foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
                             box.BeginInvoke((MethodInvoker)(() => Find<Button>(box, b => b.Text == answer || b.Text == "OK").PerformClick()));
+                        Thread.Sleep(300);
                     }
-                }) { IsBackground = true }.Start();
+                }) { IsBackground = true };
+                thread.Start();
             }
 
             public void Dispose()
             {
                 stopped = true;
+                thread.Join();
             }
         }
 
@@ -235,20 +241,21 @@ namespace Tests
             return status;
         }
 
-        /// <summary>A Start that cannot calibrate uploads nothing and shows no closing message: the user says No, the worker fails, or the meter is gone.</summary>
+        /// <summary>A Start that cannot calibrate uploads nothing and shows no closing message: the worker fails, the meter is gone, or the user says No.</summary>
         [Fact]
         public void StartThatCannotCalibrateUploadsNothing()
         {
-            // The refusal goes first: the meter-gone case leaves its progress worker calling into the window.
-            string refused = Start(() => { }, "No");
-            Assert.DoesNotContain("Wattsup trace starting", refused);
-            Assert.DoesNotContain("Uploading", refused);
             string failed = Start(() => Directory.Delete(CalibrationForm.defaultPath, true), "Yes");
             Assert.Contains("Calibration failed", failed);
             Assert.DoesNotContain("Uploading", failed);
             string noMeter = Start(() => File.Delete("/dev/ttyUSB7"), "Yes");
             Assert.Contains("Battery information could not be accessed", noMeter);
             Assert.DoesNotContain("Uploading", noMeter);
+            // The refusal goes last: its Application.Exit on the worker closes the window from that thread, which
+            // under Mono can break the UI thread's painting and leave a later window's calibration stuck.
+            string refused = Start(() => { }, "No");
+            Assert.DoesNotContain("Wattsup trace starting", refused);
+            Assert.DoesNotContain("Uploading", refused);
         }
 
         [Fact]
