@@ -160,7 +160,7 @@ namespace Tests
         public void CommandModeCalibrationWithTheMeterWritesCopiesAndUploadsTheModel()
         {
             string dir = Setup("desktop", m => m);
-            string program = Path.Combine(Stubs.Root, "001_Calibration", "bin", "Debug", "net48");
+            string program = Path.Combine(Stubs.Root, "Calibration", "bin", "Debug", "net48");
             foreach (string file in Directory.GetFiles(program).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe") || f.EndsWith(".config")))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             string config = Path.Combine(dir, "Calibration.exe.config");
