@@ -656,7 +656,7 @@ namespace Calibration
                 // Elapsed percentage. For example, totalTime 400 with 100 s remaining gives 75.
                 // The final Invoke forces 100 after the loop. It marshals through the form, as
                 // CalibrationConsoleUpdate does.
-                float current = (float)(totalTime - remaining) / (float)totalTime * 100f;
+                float current = (float)(totalTime - remaining) / totalTime * 100f;
                 if (InvokeRequired)
                 {
                     Invoke((MethodInvoker)(() =>
@@ -766,7 +766,7 @@ namespace Calibration
                 performanceCounterCats[0] = "Processor Performance";
                 performanceCounterCats[1] = "ProcessorPerformance";
                 performanceCounterCats[2] = "Processor Information";
-                for (int j = 0; j<3; j++){
+                for (int j = 0; j < performanceCounterCats.Length; j++){
                         // The first category that exposes a frequency counter wins. Once the base
                         // name is set, later categories are not opened. "Processor Frequency"
                         // overrides "frequency" if a category has both.
@@ -802,12 +802,10 @@ namespace Calibration
                 // Preventing sleep.
                 if (Environment.OSVersion.Version >= new Version(6, 1))
                 {
-                    var contextSimpleString = "Power calibration in progress";
-
                     var context = new POWER_REQUEST_CONTEXT();
                     context.Version = POWER_REQUEST_CONTEXT_VERSION;
                     context.Flags = POWER_REQUEST_CONTEXT_SIMPLE_STRING;
-                    context.SimpleReasonString = contextSimpleString;
+                    context.SimpleReasonString = "Power calibration in progress";
 
                     PowerRequest = PowerCreateRequest(ref context);
                     PowerSetRequest(PowerRequest, PowerRequestType.PowerRequestSystemRequired);
@@ -1028,7 +1026,7 @@ namespace Calibration
             {
                 // Brightness is held at a fixed low level during the CPU/disk loads so the display
                 // draw stays constant. The user's level is restored after the model is saved.
-                MonitorPwrEx.SetBrightness((byte)10);
+                MonitorPwrEx.SetBrightness(10);
             }
 
             //do cpu/disk calibration in this thread
@@ -1316,8 +1314,8 @@ namespace Calibration
                         // Diagonal from resolution and logical DPI. For example, 1920/96 = 20 in
                         // and 1080/96 = 11.25 in give about 22.9 in. It stays -1 when any value is
                         // missing.
-                        double widthInInches = (double)HorizontalPixelsResolution / (double)HorizontalPixelsPerInch;
-                        double heightInInches = (double)VerticalPixelsResolution / (double)VerticalPixelsPerInch;
+                        double widthInInches = (double)HorizontalPixelsResolution / HorizontalPixelsPerInch;
+                        double heightInInches = (double)VerticalPixelsResolution / VerticalPixelsPerInch;
                         DisplayDiagonalInInches = Math.Sqrt(widthInInches * widthInInches + heightInInches * heightInInches);
                     }
 

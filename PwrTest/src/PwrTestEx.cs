@@ -189,12 +189,11 @@ namespace PwrTest
 					}	
 					//----------------------------------------------------
 					// Request CPU infor through script and ooutput into string res
-					string tmpname = tmpname_script_full;
-					string res = CommandTool.ExecuteCmdOut("cscript \""+tmpname+"\"", true, true);
+					string res = CommandTool.ExecuteCmdOut("cscript \""+tmpname_script_full+"\"", true, true);
 					
 					//Delete the local script
-					if (File.Exists(tmpname)) {
-							File.Delete(tmpname);
+					if (File.Exists(tmpname_script_full)) {
+							File.Delete(tmpname_script_full);
 					}
 
 					if (res.Length > 0) {
