@@ -1271,7 +1271,7 @@ namespace Calibration
             if (searcher != null)
             {
                 
-                foreach (ManagementObject envVar in searcher.Get())
+                foreach (ManagementObject monitor in searcher.Get())
                 {
                     string DeviceID = "";
                     int HorizontalPixelsPerInch = -1;
@@ -1280,29 +1280,29 @@ namespace Calibration
                     int VerticalPixelsResolution = -1;
                     double DisplayDiagonalInInches = -1;
                     object o = null;
-                    o = envVar.GetPropertyValue("PNPDeviceID");
+                    o = monitor.GetPropertyValue("PNPDeviceID");
                     // The device ID is the second backslash-separated segment of PNPDeviceID. A
                     // value with no backslash would throw here.
                     if (o != null)
                         DeviceID = o.ToString().Split(new char[] { '\\' })[1];
                     else if (debug)
                         CalibrationConsoleUpdate("failed to get PNPDeviceID");
-                    o = envVar.GetPropertyValue("PixelsPerXLogicalInch");
+                    o = monitor.GetPropertyValue("PixelsPerXLogicalInch");
                     if (o != null)
                         HorizontalPixelsPerInch = Convert.ToInt32(o.ToString());
                     else if (debug)
                         CalibrationConsoleUpdate("failed to get PixelsPerXLogicalInch");
-                    o = envVar.GetPropertyValue("PixelsPerYLogicalInch");
+                    o = monitor.GetPropertyValue("PixelsPerYLogicalInch");
                     if (o != null)
                         VerticalPixelsPerInch = Convert.ToInt32(o.ToString());
                     else if (debug)
                         CalibrationConsoleUpdate("failed to get PixelsPerYLogicalInch");
-                    o = envVar.GetPropertyValue("ScreenHeight");
+                    o = monitor.GetPropertyValue("ScreenHeight");
                     if (o != null)
                         VerticalPixelsResolution = Convert.ToInt32(o.ToString());
                     else if (debug)
                         CalibrationConsoleUpdate("failed to get ScreenHeight");
-                    o = envVar.GetPropertyValue("ScreenWidth");
+                    o = monitor.GetPropertyValue("ScreenWidth");
                     if (o != null)
                         HorizontalPixelsResolution = Convert.ToInt32(o.ToString());
                     else if (debug)
